@@ -1,0 +1,43 @@
+using System.IO;
+using System.Text;
+using UnityEngine;
+
+namespace CommonTool
+{
+    /// <summary>
+    /// Creates a writer for a log file and keeps the folder at about ten files.
+    /// </summary>
+    public class FileHelper
+    {
+
+        public static StreamWriter CreatWriter(FileInfo fi, out FileStream fs)
+        {
+
+            if (!fi.Directory.Exists)
+            {
+                fi.Directory.Create();
+            }
+            // Deletes the first entries in GetFiles order beyond nine, before the new file is
+            // opened; the order is whatever GetFiles returns.
+            FileInfo[] fs2 = fi.Directory.GetFiles();
+            if (fs2.Length > 9)
+            {
+                for (int i = 0; i < fs2.Length - 9; i++)
+                {
+                    File.Delete(fs2[i].FullName);
+                }
+            }
+            // OpenOrCreate does not truncate, so an existing file's bytes are overwritten from the
+            // start.
+            fs = new FileStream(fi.FullName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            Debug.Log("创建文件" + fi.Name);
+            var writer = new StreamWriter(fs, Encoding.UTF8);
+            writer.Flush();
+            return writer;
+        }
+        public static StreamWriter CreatWriter(string filename, out FileStream fs)
+        {
+            return CreatWriter(new FileInfo(filename), out fs);
+        }
+    }
+}

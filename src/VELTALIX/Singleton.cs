@@ -1,0 +1,27 @@
+using UnityEngine;
+
+
+
+
+namespace VELTALIX
+{
+    /// <summary>
+    /// Lazy singleton for plain classes. Creation is not thread-safe.
+    /// </summary>
+    public class Singleton<T> where T : class, new()
+    {
+        private static T _instance;
+
+        public static T Instance
+        {
+            get
+            {
+                if (_instance == null)
+                {
+                    _instance = new T();
+                }
+                return _instance;
+            }
+        }
+    }
+}
