@@ -1,6 +1,5 @@
 using ChildAPP.Manager;
 using ChildAPP.Model;
-using ChildAPP.UI;
 using VELTALIX;
 using System;
 using System.Collections;

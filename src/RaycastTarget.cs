@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using ChildAPP.Net;
 
 /// <summary>
 /// An invisible graphic that only catches UI raycasts: clear colour and an empty mesh.

@@ -12,6 +12,10 @@ public class ResourcesLoad : Resources
 {
 }
 
+public delegate UnityEngine.Object[] SyncLoader(string path, Type type);
+
+public delegate void ASyncLoader(string path, Type type, Action<UnityEngine.Object[]> complete);
+
 public class Resources
 {
     protected Resources()

@@ -1,5 +1,4 @@
 using ChildAPP.Manager;
-using ChildAPP.Net;
 using System;
 using System.Text;
 using UnityEngine;

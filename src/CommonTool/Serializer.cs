@@ -1,5 +1,7 @@
 using LitJson;
 using System;
+using System.IO;
+using System.Xml.Serialization;
 using UnityEngine;
 
 namespace CommonTool
@@ -77,6 +79,34 @@ namespace CommonTool
             }
             Debug.LogError("数据反序列化失败"+type.Name);
             return null;
+        }
+    }
+
+    public interface ISerializerInterface
+    {
+        T FromData<T>(string value);
+        string ToDataString<T>(T obj);
+        object FromData(string value, Type type);
+        string ToDataString(object obj, Type type);
+    }
+
+    public static class XMLUtils
+    {
+        public static string SerializeObject(object obj, Type type)
+        {
+            using (var writer = new StringWriter())
+            {
+                new XmlSerializer(type).Serialize(writer, obj);
+                return writer.ToString();
+            }
+        }
+
+        public static object DeserializeObject(string xml, Type type)
+        {
+            using (var reader = new StringReader(xml))
+            {
+                return new XmlSerializer(type).Deserialize(reader);
+            }
         }
     }
 

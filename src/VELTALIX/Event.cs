@@ -1,5 +1,9 @@
 namespace VELTALIX
 {
+    public enum ListenerType { Default, Single }
+
+    public delegate void OnEventDelegate(EventInfo info);
+
     /// <summary>
     /// listenerName is the identity used for duplicate checks and removal. listener holds the
     /// delegate's target.

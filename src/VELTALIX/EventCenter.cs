@@ -170,7 +170,7 @@ namespace VELTALIX
         /// </summary>
         /// <param name="eventKey"></param>
         /// <param name="param"></param>
-        public void DispatchEvent(string eventKey, object param)
+        public void DispatchEvent(string eventKey, object param = null)
         {
             // An unknown key returns without logging, unlike the EventInfo overload.
             if (!IsHaveEvent(eventKey))

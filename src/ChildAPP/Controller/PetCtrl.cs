@@ -6,7 +6,6 @@ using System.Net.Http;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Networking;
-using UnityEngine.Rendering;
 using ChildAPP.Model;
 using ChildAPP.Manager;
 using static ChildAPP.Controller.PetCtrl;

@@ -64,9 +64,9 @@ namespace ChildAPP.Manager
                     var parts = cachePath.Split('?');
                     parts[1] = UnityWebRequest.EscapeURL(parts[1]);
                     // The query string becomes a hash in the file name, so URLs that differ only
-                    // in the query get separate cache files. string.GetHashCode is not guaranteed
-                    // stable across runtimes, which can turn a cached file into a miss.
-                    cachePath = parts[0] + "@" + parts[1].GetHashCode() + Path.GetExtension(parts[0]);
+                    // in the query get separate cache files. MD5 gives the same name in every run,
+                    // so a file cached in one run is found in the next.
+                    cachePath = parts[0] + "@" + Convert.ToHexString(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(parts[1]))) + Path.GetExtension(parts[0]);
                 }
 
                 cachePath = AppManager.Appdata.cachePath + "/" + cachePath;

@@ -6,6 +6,8 @@ using UnityEngine;
 
 namespace ChildAPP.Model
 {
+    public enum PetMode { MyPet, HistoryPet }
+
     public class Appdata
     {
         //远程服务器

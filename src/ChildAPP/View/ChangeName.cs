@@ -68,13 +68,13 @@ namespace ChildAPP.View
             base.Show();
             // In student mode the pet falls back to the student's own pet when no PetInfo event
             // has arrived yet.
-            if (AppManager.Mode == Mode.Student && petInfo == null)
+            if (AppManager.Mode == PetMode.MyPet && petInfo == null)
             {
                 petInfo = AppManager.Appdata.studentPet?.petInfo;
             }
             // The field is shown only in student mode and only when a nickname exists, so an empty
             // name hides it.
-            changeNameInput.gameObject.SetActive(AppManager.Mode == Mode.Student && !string.IsNullOrEmpty(nickName));
+            changeNameInput.gameObject.SetActive(AppManager.Mode == PetMode.MyPet && !string.IsNullOrEmpty(nickName));
             if (petInfo != null)
             {
                 changeNameInput.text = nickName;

@@ -72,9 +72,9 @@ namespace ChildAPP.View
         }
         public bool CloseOne()
         {
-            // Closes the earliest-shown entry; entries already closed have time 0 and are picked
-            // first.
-            var click = toasts.OrderBy(k => k.Value)
+            // Closes the earliest-shown toast that is still shown; closed or expired ones are
+            // skipped, so each press closes one more.
+            var click = toasts.Where(k => k.Key.gameObject.activeSelf).OrderBy(k => k.Value)
                 .FirstOrDefault().Key;
             if (click != null)
             {

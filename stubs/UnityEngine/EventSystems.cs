@@ -1,0 +1,123 @@
+// Stand-in for Unity's UnityEngine.EventSystems (not Unity's code): UI behaviour base, handler
+// interfaces and an EventSystem that turns taps into clicks. No UI raycasting or layout.
+// Host-facing: EventSystem.Click(GameObject target) delivers a click on a UI element. Each frame the
+// EventSystem reads Input (touch 0, else mouse button 0): a press released within 10 pixels of where
+// it began is a tap, raycast from Camera.main with Physics.Raycast. A click goes, as in Unity, to the
+// first object from the target up through its parents that has an active IPointerClickHandler, and
+// to every such handler on that object.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Events;
+
+namespace UnityEngine.EventSystems
+{
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        protected virtual void Awake() { }
+        protected virtual void OnEnable() { }
+        protected virtual void Start() { }
+        protected virtual void OnDisable() { }
+        protected virtual void OnDestroy() { }
+    }
+
+    public class BaseEventData
+    {
+        public BaseEventData(EventSystem eventSystem) { }
+    }
+
+    public class PointerEventData : BaseEventData
+    {
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public Vector2 position { get; set; }
+    }
+
+    public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }
+    public interface IPointerUpHandler { void OnPointerUp(PointerEventData eventData); }
+    public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IBeginDragHandler { void OnBeginDrag(PointerEventData eventData); }
+    public interface IDragHandler { void OnDrag(PointerEventData eventData); }
+    public interface IEndDragHandler { void OnEndDrag(PointerEventData eventData); }
+    public interface IDropHandler { void OnDrop(PointerEventData eventData); }
+    public interface IScrollHandler { void OnScroll(PointerEventData eventData); }
+    public interface ISubmitHandler { void OnSubmit(BaseEventData eventData); }
+
+    public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick }
+
+    /// <summary>Runs its PointerClick entries when clicked; other entry types are held but never sent.</summary>
+    public class EventTrigger : MonoBehaviour, IPointerClickHandler
+    {
+        public class TriggerEvent : UnityEvent<BaseEventData> { }
+        public class Entry
+        {
+            public EventTriggerType eventID = EventTriggerType.PointerClick;
+            public TriggerEvent callback = new TriggerEvent();
+        }
+
+        public List<Entry> triggers = new List<Entry>();
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            foreach (var e in triggers.ToArray())
+                if (e.eventID == EventTriggerType.PointerClick) e.callback?.Invoke(eventData);
+        }
+    }
+
+    public class StandaloneInputModule : UIBehaviour
+    {
+        public bool forceModuleActive;
+    }
+
+    public class EventSystem : UIBehaviour
+    {
+        const float DragThreshold = 10;
+        static EventSystem s_Current;
+        bool m_Pressed, m_Moved;
+        Vector2 m_PressPosition;
+        GameObject m_PressTarget;
+
+        protected override void OnEnable() { base.OnEnable(); s_Current = this; }
+        protected override void OnDisable() { if (s_Current == this) s_Current = null; base.OnDisable(); }
+
+        protected virtual void Update()
+        {
+            bool pressed = Input.touchCount > 0 || Input.GetMouseButton(0);
+            if (pressed)
+            {
+                Vector2 pos = Input.touchCount > 0 ? Input.GetTouch(0).position : (Vector2)Input.mousePosition;
+                if (!m_Pressed)
+                {
+                    m_PressPosition = pos;
+                    m_Moved = false;
+                    var cam = Camera.main;
+                    m_PressTarget = cam != null && Physics.Raycast(cam.ScreenPointToRay(pos), out var hit) ? hit.transform.gameObject : null;
+                }
+                else if ((pos - m_PressPosition).magnitude > DragThreshold) m_Moved = true;
+            }
+            else if (m_Pressed && !m_Moved && m_PressTarget != null)
+                Send(m_PressTarget, new PointerEventData(this) { position = m_PressPosition });
+            m_Pressed = pressed;
+        }
+
+        /// <summary>Host-facing: clicks target as a tap on it would; false when nothing handles it.</summary>
+        public static bool Click(GameObject target) => Send(target, new PointerEventData(s_Current));
+
+        static bool Send(GameObject target, PointerEventData data)
+        {
+            for (var t = target.transform; t != null; t = t.parent)
+            {
+                var handlers = t.GetComponents<Component>().Where(c => c is IPointerClickHandler
+                    && (c is Behaviour b ? b.isActiveAndEnabled : c.gameObject.activeInHierarchy)).ToList();
+                if (handlers.Count == 0) continue;
+                foreach (var h in handlers)
+                {
+                    try { ((IPointerClickHandler)h).OnPointerClick(data); }
+                    catch (System.Exception e) { Debug.LogException(e, h); }
+                }
+                return true;
+            }
+            return false;
+        }
+    }
+}

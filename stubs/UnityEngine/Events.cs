@@ -1,0 +1,29 @@
+// Stand-in for Unity's UnityEngine.Events (not Unity's code): events with runtime listeners only.
+// The event classes are not [Serializable], so Instantiate gives a clone the fresh event its field
+// initialiser made, without the original's listeners (Unity does not copy runtime listeners either).
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+
+    public class UnityEvent
+    {
+        readonly List<UnityAction> m_Calls = new List<UnityAction>();
+        public void AddListener(UnityAction call) => m_Calls.Add(call);
+        public void RemoveListener(UnityAction call) => m_Calls.RemoveAll(c => c == call);
+        public void RemoveAllListeners() => m_Calls.Clear();
+        public void Invoke() { foreach (var c in m_Calls.ToArray()) c(); }
+    }
+
+    public class UnityEvent<T0>
+    {
+        readonly List<UnityAction<T0>> m_Calls = new List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> call) => m_Calls.Add(call);
+        public void RemoveListener(UnityAction<T0> call) => m_Calls.RemoveAll(c => c == call);
+        public void RemoveAllListeners() => m_Calls.Clear();
+        public void Invoke(T0 arg0) { foreach (var c in m_Calls.ToArray()) c(arg0); }
+    }
+}
