@@ -58,7 +58,7 @@ namespace UnityEngine
             foreach (var go in World.AllLive().Where(g => g.activeInHierarchy))
             {
                 if (type.IsInstanceOfType(go)) found.Add(go);
-                found.AddRange(go.components.Where(c => type.IsInstanceOfType(c) && (!(c is Behaviour b) || b.enabled)));
+                found.AddRange(go.components.Where(type.IsInstanceOfType));
             }
             return found.ToArray();
         }
@@ -91,6 +91,7 @@ namespace UnityEngine
 
         public void SetActive(bool value)
         {
+            Host.CheckMainThread("SetActive");
             if (m_Active == value) return;
             var before = transform.SelfAndDescendants().Select(t => t.gameObject).Where(g => g.activeInHierarchy).ToList();
             m_Active = value;
@@ -425,7 +426,9 @@ namespace UnityEngine
             if (m == null || mb.destroyed) return;
             try
             {
-                var result = m.Invoke(mb, m.GetParameters().Length == 0 ? null : args);
+                int count = m.GetParameters().Length;
+                if (count > args.Length) return;
+                var result = m.Invoke(mb, args.Take(count).ToArray());
                 if (result is IEnumerator routine) mb.StartCoroutine(routine);
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, mb); }
@@ -440,6 +443,7 @@ namespace UnityEngine
 
         internal static Object Clone(Object original, Transform parent, bool worldPositionStays)
         {
+            Host.CheckMainThread("Instantiate");
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<Object, Object>();
             Object result;

@@ -13,6 +13,11 @@ namespace UnityEngine
     public enum StackTraceLogType { None, ScriptOnly, Full }
     public enum DeviceType { Unknown, Handheld, Console, Desktop }
 
+    public class UnityException : Exception
+    {
+        public UnityException(string message) : base(message) { }
+    }
+
     public static class Debug
     {
         public static bool isDebugBuild => true;

@@ -26,12 +26,19 @@ namespace UnityEngine
         internal static Thread mainThread;
         static MainThreadContext context;
         static readonly Stopwatch clock = Stopwatch.StartNew();
-        static TimeSpan lastFrame;
+        static TimeSpan lastFrame, startTime;
         static bool firstSceneLoaded;
         static List<MethodInfo> initializers;
         internal static event Action EndOfFrame;
 
         internal static bool OnMainThread => Thread.CurrentThread == mainThread;
+
+        /// <summary>Unity's API throws when a script calls it from another thread.</summary>
+        internal static void CheckMainThread(string member)
+        {
+            if (mainThread != null && !OnMainThread)
+                throw new UnityException(member + " can only be called from the main thread.");
+        }
 
         /// <summary>A fresh empty world on the calling thread, which becomes the main thread.</summary>
         public static void Reset()
@@ -43,7 +50,7 @@ namespace UnityEngine
             Resources.registry.Clear();
             Time.time = Time.deltaTime = 0;
             Time.frameCount = 0;
-            lastFrame = clock.Elapsed;
+            lastFrame = startTime = clock.Elapsed;
             firstSceneLoaded = false;
             mainThread = Thread.CurrentThread;
             context = new MainThreadContext();
@@ -98,7 +105,7 @@ namespace UnityEngine
             var now = clock.Elapsed;
             Time.deltaTime = (float)(now - lastFrame).TotalSeconds;
             lastFrame = now;
-            Time.time += Time.deltaTime;
+            Time.time = (float)(now - startTime).TotalSeconds;
             Time.frameCount++;
             context.RunPending();
             foreach (var mb in World.Running())
@@ -150,7 +157,7 @@ namespace UnityEngine
         }
         public override void Send(SendOrPostCallback d, object state)
         {
-            if (Host.OnMainThread && Current == this)
+            if (Host.OnMainThread)
             {
                 d(state);
                 return;
