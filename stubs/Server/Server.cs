@@ -44,7 +44,7 @@ namespace PetServer
             lock (state) state.Clear();
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            _ = Accept(listener);
+            _ = Task.Run(() => Accept(listener));
             return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
@@ -128,7 +128,7 @@ namespace PetServer
         static Reply File(string host, string path, string range)
         {
             string root = Path.GetFullPath(Path.Combine(Www, host)), file = Path.GetFullPath(root + path);
-            if (!file.StartsWith(root + "/") || !System.IO.File.Exists(file))
+            if (!file.StartsWith(root + Path.DirectorySeparatorChar) || !System.IO.File.Exists(file))
                 return new Reply(404, "text/plain", Encoding.UTF8.GetBytes("Not Found"));
             byte[] bytes = System.IO.File.ReadAllBytes(file);
             var reply = new Reply(200, file.EndsWith(".png") ? "image/png" : "application/octet-stream", bytes);
