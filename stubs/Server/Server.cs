@@ -23,9 +23,10 @@ namespace PetServer
 {
     public static class Server
     {
-        public const string AssetHost = "file.petapp.example", Backend = "backend.example";
+        const string AssetHost = "file.petapp.example", Backend = "backend.example";
         /// <summary>The folders beside the server (copied next to its assembly by the build).</summary>
-        public static readonly string Www = Path.Combine(AppContext.BaseDirectory, "www"), Data = Path.Combine(AppContext.BaseDirectory, "data");
+        public static readonly string Www = Path.Combine(AppContext.BaseDirectory, "www");
+        static readonly string Data = Path.Combine(AppContext.BaseDirectory, "data");
         static readonly Dictionary<string, JsonNode> state = new Dictionary<string, JsonNode>();
         static TcpListener listener;
 

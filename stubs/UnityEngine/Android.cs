@@ -1,7 +1,6 @@
 // Stand-in for Unity's Android bridge (not Unity's code); there is no Java here, the host plays its part:
-// AndroidJavaClass.RegisterStatic(className, field, value) sets what GetStatic returns; a host subclass of
-// AndroidJavaObject declares the Java methods that Call runs (by name, through reflection); the host runs
-// an AndroidJavaProxy the way Java would, through proxy.Invoke(methodName, args).
+// AndroidJavaClass.RegisterStatic sets what GetStatic returns; Call runs the method of that name on a host
+// subclass of AndroidJavaObject; the host runs an AndroidJavaProxy through its Invoke.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +12,6 @@ namespace UnityEngine
     public class AndroidJavaObject
     {
         protected AndroidJavaObject() { }
-        public AndroidJavaObject(string className, params object[] args) { }
 
         public void Call(string methodName, params object[] args) => Run(this, methodName, args);
 
@@ -54,9 +52,7 @@ namespace UnityEngine
 
     public class AndroidJavaProxy
     {
-        public readonly AndroidJavaClass javaInterface;
-
-        public AndroidJavaProxy(string javaInterface) { this.javaInterface = new AndroidJavaClass(javaInterface); }
+        public AndroidJavaProxy(string javaInterface) { }
 
         public virtual AndroidJavaObject Invoke(string methodName, object[] args) => AndroidJavaObject.Run(this, methodName, args) as AndroidJavaObject;
     }

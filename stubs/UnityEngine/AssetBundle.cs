@@ -1,8 +1,6 @@
-// Stand-in for Unity's asset bundles (not Unity's code). A bundle file is UTF-8 text: its first
-// line is the bundle's name, then one asset name per line; LoadAsset gives the asset the host
-// registered in UnityEngine.Resources under that asset name less its extension. The manifest
-// bundle (named after the platform) holds one line per bundle, "<bundle> <hash> <dependency>...",
-// and gives the AssetBundleManifest as its asset "assetbundlemanifest".
+// Stand-in for Unity's asset bundles (not Unity's code). A bundle file is UTF-8 text: the bundle's
+// name, then one asset name per line (the asset is the one registered in UnityEngine.Resources under
+// that name less its extension); the manifest bundle has one line per bundle: "<bundle> <hash> <dependency>...".
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -121,7 +119,7 @@ namespace UnityEngine
     }
 
     /// <summary>128 bits, parsed from and printed as 32 hex digits.</summary>
-    public struct Hash128 : IEquatable<Hash128>
+    public struct Hash128
     {
         readonly ulong high, low;
         Hash128(ulong high, ulong low) { this.high = high; this.low = low; }
@@ -136,16 +134,12 @@ namespace UnityEngine
 
         public override string ToString() => high.ToString("x16") + low.ToString("x16");
         public bool Equals(Hash128 other) => high == other.high && low == other.low;
-        public override bool Equals(object obj) => obj is Hash128 h && Equals(h);
-        public override int GetHashCode() => HashCode.Combine(high, low);
         public static bool operator ==(Hash128 a, Hash128 b) => a.Equals(b);
         public static bool operator !=(Hash128 a, Hash128 b) => !a.Equals(b);
     }
 
     public struct CachedAssetBundle
     {
-        public string name { get; set; }
-        public Hash128 hash { get; set; }
-        public CachedAssetBundle(string name, Hash128 hash) { this.name = name; this.hash = hash; }
+        public CachedAssetBundle(string name, Hash128 hash) { }
     }
 }

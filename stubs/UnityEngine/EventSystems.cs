@@ -1,10 +1,6 @@
 // Stand-in for Unity's UnityEngine.EventSystems (not Unity's code): UI behaviour base, handler
-// interfaces and an EventSystem that turns taps into clicks. No UI raycasting or layout.
-// Host-facing: EventSystem.Click(GameObject target) delivers a click on a UI element. Each frame the
-// EventSystem reads Input (touch 0, else mouse button 0): a press released within 10 pixels of where
-// it began is a tap, raycast from Camera.main with Physics.Raycast. A click goes, as in Unity, to the
-// first object from the target up through its parents that has an active IPointerClickHandler, and
-// to every such handler on that object.
+// interfaces and an EventSystem that turns taps (touch released within 10 pixels, raycast from
+// Camera.main) into clicks. Host-facing: EventSystem.Click(target) clicks a UI element.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.Events;
@@ -14,10 +10,8 @@ namespace UnityEngine.EventSystems
     public abstract class UIBehaviour : MonoBehaviour
     {
         protected virtual void Awake() { }
-        protected virtual void OnEnable() { }
         protected virtual void Start() { }
         protected virtual void OnDisable() { }
-        protected virtual void OnDestroy() { }
     }
 
     public class BaseEventData
@@ -28,7 +22,6 @@ namespace UnityEngine.EventSystems
     public class PointerEventData : BaseEventData
     {
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 position { get; set; }
     }
 
     public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
@@ -43,7 +36,7 @@ namespace UnityEngine.EventSystems
     public interface IScrollHandler { void OnScroll(PointerEventData eventData); }
     public interface ISubmitHandler { void OnSubmit(BaseEventData eventData); }
 
-    public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick }
+    public enum EventTriggerType { PointerDown = 2, PointerClick = 4 }
 
     /// <summary>Runs its PointerClick entries when clicked; other entry types are held but never sent.</summary>
     public class EventTrigger : MonoBehaviour, IPointerClickHandler
@@ -77,15 +70,15 @@ namespace UnityEngine.EventSystems
         Vector2 m_PressPosition;
         GameObject m_PressTarget;
 
-        protected override void OnEnable() { base.OnEnable(); s_Current = this; }
+        void OnEnable() => s_Current = this;
         protected override void OnDisable() { if (s_Current == this) s_Current = null; base.OnDisable(); }
 
         protected virtual void Update()
         {
-            bool pressed = Input.touchCount > 0 || Input.GetMouseButton(0);
+            bool pressed = Input.touchCount > 0;
             if (pressed)
             {
-                Vector2 pos = Input.touchCount > 0 ? Input.GetTouch(0).position : (Vector2)Input.mousePosition;
+                Vector2 pos = Input.GetTouch(0).position;
                 if (!m_Pressed)
                 {
                     m_PressPosition = pos;
@@ -96,7 +89,7 @@ namespace UnityEngine.EventSystems
                 else if ((pos - m_PressPosition).magnitude > DragThreshold) m_Moved = true;
             }
             else if (m_Pressed && !m_Moved && m_PressTarget != null)
-                Send(m_PressTarget, new PointerEventData(this) { position = m_PressPosition });
+                Send(m_PressTarget, new PointerEventData(this));
             m_Pressed = pressed;
         }
 

@@ -1,6 +1,5 @@
-// Stand-in for Unity's UnityEngine.Events (not Unity's code): events with runtime listeners only.
-// The event classes are not [Serializable], so Instantiate gives a clone the fresh event its field
-// initialiser made, without the original's listeners (Unity does not copy runtime listeners either).
+// Stand-in for Unity's UnityEngine.Events (not Unity's code): events with runtime listeners only,
+// which Instantiate does not copy (as in Unity).
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
@@ -13,8 +12,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> m_Calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_Calls.RemoveAll(c => c == call);
-        public void RemoveAllListeners() => m_Calls.Clear();
         public void Invoke() { foreach (var c in m_Calls.ToArray()) c(); }
     }
 

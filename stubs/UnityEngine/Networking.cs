@@ -1,8 +1,5 @@
 // Stand-in for Unity's UnityEngine.Networking (not Unity's code): web requests over HttpClient for
-// http(s), which honours the standard proxy setting (http_proxy), and over files for file:// URLs.
-// isDone and downloadProgress change on the request's own thread; completed is raised on the main
-// thread. Errors read as Unity reports them ("HTTP/1.1 404 Not Found", "Request timeout", ...); a
-// missing file:// file answers 404.
+// http(s) (honouring http_proxy) and over files for file:// URLs, with errors as Unity reports them.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,5 @@
-// Stand-in for Unity's player loop (not Unity's code): the frame loop, Time, coroutines and yield
-// instructions, AsyncOperation, the main thread's SynchronizationContext and scene loading, with a
-// host-facing Host class that loads a scene and runs frames.
+// Stand-in for Unity's player loop (not Unity's code): the frame loop, Time, coroutines, AsyncOperation,
+// the main thread's SynchronizationContext and scene loading; the host drives it through Host.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -66,7 +65,7 @@ namespace UnityEngine
             finally { World.buildingAssets--; }
         }
 
-        /// <summary>Builds a scene as its scene file would, then wakes it as Unity does after loading it.</summary>
+        /// <summary>Builds a scene as its scene file would, then wakes it as Unity does after loading it; a Single load first destroys what is not kept with DontDestroyOnLoad.</summary>
         public static void LoadScene(string name, Action build, LoadSceneMode mode = LoadSceneMode.Single)
         {
             if (mode == LoadSceneMode.Single)
@@ -78,7 +77,7 @@ namespace UnityEngine
             finally { World.deferWake--; }
             foreach (var go in World.objects.Where(g => !existing.Contains(g) && g.transform.parent == null).ToList())
                 World.Wake(go, null);
-            SceneManager.RaiseLoaded(new Scene(name), mode);
+            SceneManager.RaiseLoaded(new Scene(), mode);
             if (firstSceneLoaded) return;
             firstSceneLoaded = true;
             initializers = initializers ?? AppDomain.CurrentDomain.GetAssemblies()
@@ -170,7 +169,6 @@ namespace UnityEngine
             }
             if (error != null) throw new TargetInvocationException(error);
         }
-        public override SynchronizationContext CreateCopy() => this;
 
         internal void RunPending()
         {
@@ -350,12 +348,8 @@ namespace UnityEngine
         volatile bool m_Done;
         bool m_Raised;
         Action<AsyncOperation> m_Completed;
-        internal float m_Progress;
 
         public bool isDone => m_Done;
-        public float progress => m_Done ? 1 : m_Progress;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
         /// <summary>Raised on the main thread; a handler added after that runs at once.</summary>
         public event Action<AsyncOperation> completed
         {
@@ -383,11 +377,7 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
 
-    public struct Scene
-    {
-        public string name { get; }
-        internal Scene(string name) { this.name = name; }
-    }
+    public struct Scene { }
 
     public static class SceneManager
     {

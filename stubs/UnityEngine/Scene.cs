@@ -1,10 +1,6 @@
 // Stand-in for Unity's scene components (not Unity's code): Camera, Physics, colliders, renderers, Animator, AudioSource.
-// Host-facing: Renderer.localBounds and the colliders' center/size/radius/height give the boxes that
-// Renderer.bounds, Physics.Raycast and Physics.OverlapSphere use (no meshes, no physics engine).
-// Animator.parameters has a setter for the host; Animator.lastTrigger is the last trigger set. A
-// triggered state lasts Animator.stateLength seconds of Time.time (or of Animator.Update), then the
-// animator is back in its resting state (restState, "idle"). AudioClip.Create makes a silent clip of
-// a given length; AudioSource.isPlaying stays true until that length has passed.
+// Bounds are boxes from Renderer.localBounds and the colliders' sizes (no meshes, no physics engine). A triggered
+// Animator state lasts stateLength seconds, then it rests (restState); an AudioClip is silent, of a given length.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,7 +36,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int mask) => new LayerMask { m_Mask = mask };
     }
@@ -48,15 +43,13 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
-        public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
     {
         static IEnumerable<Collider> Colliders(int layerMask) =>
-            Object.FindObjectsOfType<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0);
+            Object.FindObjectsOfType<Collider>().Where(c => c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0);
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo)
         {
@@ -67,7 +60,7 @@ namespace UnityEngine
                 if (c.bounds.IntersectRay(ray, out var d) && d < best)
                 {
                     best = d;
-                    hitInfo = new RaycastHit { collider = c, distance = d, point = ray.GetPoint(d) };
+                    hitInfo = new RaycastHit { collider = c };
                 }
             }
             return hitInfo.collider != null;
@@ -98,8 +91,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        [SerializeField] bool m_Enabled = true;
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Bounds bounds => Physics.WorldBox(transform, LocalCenter, LocalSize);
         internal virtual Vector3 LocalCenter => Vector3.zero;
         internal virtual Vector3 LocalSize => Vector3.one;
@@ -125,9 +116,8 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        [SerializeField] bool m_Enabled = true;
         [SerializeField] Bounds m_LocalBounds = new Bounds(Vector3.zero, Vector3.one);
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
+        public bool enabled => true;
         public Bounds localBounds { get => m_LocalBounds; set => m_LocalBounds = value; }
         public Bounds bounds => Physics.WorldBox(transform, m_LocalBounds.center, m_LocalBounds.size);
     }
@@ -157,7 +147,6 @@ namespace UnityEngine
     {
         string m_Name;
         public int fullPathHash => m_Name == null ? 0 : Hash("Base Layer." + m_Name);
-        public int shortNameHash => m_Name == null ? 0 : Hash(m_Name);
         public float normalizedTime { get; internal set; }
         public bool IsName(string name) => m_Name != null && (name == m_Name || name == "Base Layer." + m_Name);
         internal AnimatorStateInfo(string name, float normalizedTime) { m_Name = name; this.normalizedTime = normalizedTime; }
@@ -172,7 +161,6 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        [SerializeField] Avatar m_Avatar;
         [SerializeField] AnimatorControllerParameter[] m_Parameters = new AnimatorControllerParameter[0];
         public string restState = "idle";
         public float stateLength = 1f;
@@ -180,11 +168,10 @@ namespace UnityEngine
         string state;         // null while resting
         float stateStart, advanced;
 
-        public Avatar avatar { get => m_Avatar; set => m_Avatar = value; }
+        public Avatar avatar => null;
         public AnimatorControllerParameter[] parameters { get => m_Parameters.ToArray(); set => m_Parameters = value ?? new AnimatorControllerParameter[0]; }
         public string lastTrigger { get; private set; }
         public Vector3 rootPosition => transform.position;
-        public bool IsInTransition(int layerIndex) => false;
 
         float Elapsed => Time.time - stateStart + advanced;
 
@@ -216,12 +203,11 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency == 0 ? 0f : (float)samples / frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
     }
 
     public class AudioSource : Behaviour

@@ -1,6 +1,5 @@
 // Stand-in for Unity's textures and sprites (not Unity's code): Texture2D keeps its pixels in
-// memory (row 0 at the bottom, as in Unity) and decodes PNG/JPG through StbImageSharp; a Sprite is
-// a rectangle of a texture. Nothing is drawn.
+// memory (row 0 at the bottom, as in Unity) and decodes PNG/JPG through StbImageSharp. Nothing is drawn.
 using System;
 using StbImageSharp;
 
@@ -73,10 +72,8 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
 
-        /// <summary>The pivot is not kept: nothing is drawn.</summary>
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { rect = rect };
     }
 }

@@ -1,8 +1,6 @@
 // Stand-in for Unity's UnityEngine.UI (not Unity's code), with UnityEngine's Canvas, CanvasRenderer and
 // RectTransformUtility: the components hold their state; nothing is drawn, raycast or laid out.
-// Host-facing: InputField.Type(string s) types s, each character through onValidateInput ('\0' drops
-// it); InputField.EndEdit() raises onEndEdit(text). EventSystem.Click(target) reaches Toggle, which
-// flips as in Unity (a toggle on in a group that does not allow switching off stays on).
+// Host-facing: InputField.Type(s) types s through onValidateInput; InputField.EndEdit() raises onEndEdit.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.Events;
@@ -20,9 +18,7 @@ namespace UnityEngine
 
     public class CanvasRenderer : Component
     {
-        Color m_Color = Color.white;
-        public void SetColor(Color color) => m_Color = color;
-        public Color GetColor() => m_Color;
+        public void SetColor(Color color) { }
     }
 
     public static class RectTransformUtility
@@ -106,7 +102,7 @@ namespace UnityEngine.UI
             set { m_Group?.Unregister(this); m_Group = value; if (isActiveAndEnabled) Join(); }
         }
 
-        protected override void OnEnable() { base.OnEnable(); Join(); }
+        void OnEnable() => Join();
         protected override void OnDisable() { m_Group?.Unregister(this); base.OnDisable(); }
 
         void Join()
@@ -141,7 +137,7 @@ namespace UnityEngine.UI
         [SerializeField] bool m_AllowSwitchOff;
         readonly List<Toggle> m_Toggles = new List<Toggle>();
 
-        public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
+        public bool allowSwitchOff => m_AllowSwitchOff;
         internal void Register(Toggle toggle) { if (!m_Toggles.Contains(toggle)) m_Toggles.Add(toggle); }
         internal void Unregister(Toggle toggle) => m_Toggles.Remove(toggle);
         internal bool AnyTogglesOn() => m_Toggles.Any(t => t.isOn);
@@ -190,8 +186,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : UIBehaviour
     {
-        [SerializeField] Vector2 m_ReferenceResolution = new Vector2(800, 600);
-        public Vector2 referenceResolution { get => m_ReferenceResolution; set => m_ReferenceResolution = value; }
+        public Vector2 referenceResolution { get; set; }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -203,7 +198,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class AspectRatioFitter : UIBehaviour
     {
-        public enum AspectMode { None, WidthControlsHeight, HeightControlsWidth, FitInParent, EnvelopeParent }
+        public enum AspectMode { FitInParent = 3 }
         [SerializeField] AspectMode m_AspectMode;
         [SerializeField] float m_AspectRatio = 1;
         public AspectMode aspectMode { get => m_AspectMode; set => m_AspectMode = value; }
