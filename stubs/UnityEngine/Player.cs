@@ -28,7 +28,6 @@ namespace UnityEngine
         static TimeSpan lastFrame, startTime;
         static bool firstSceneLoaded;
         static List<MethodInfo> initializers;
-        internal static event Action EndOfFrame;
 
         internal static bool OnMainThread => Thread.CurrentThread == mainThread;
 
@@ -116,7 +115,6 @@ namespace UnityEngine
             var queue = World.destroyQueue.ToList();
             World.destroyQueue.Clear();
             queue.ForEach(World.DestroyNow);
-            EndOfFrame?.Invoke();
         }
 
         public static void Frames(int count)
