@@ -67,15 +67,20 @@ public class AssetUpdateManager
     /// </summary>
     public async Task StartCheckAssets<T>(bool download = false) where T : BaseDownloader
     {
-        streamingAssetsLoader = new StremingAssetsLoader(this, streamingAssetsGroup, localGroup);
-        assetDownloader = (BaseDownloader)Activator.CreateInstance(typeof(T), this, remoteGroup, localGroup);
-        // StreamingAssets is checked first and never downloads, whatever the argument.
-        await streamingAssetsLoader.CheckAssets(false);
-        await assetDownloader.CheckAssets(download);
-        Debug.Log($"AssetGroupChecked\nremote:{remoteGroup.assetInfos.Count}\nlocal:{localGroup.assetInfos.Count}\nstreamingAssets:{streamingAssetsGroup.assetInfos.Count}");
-        // Set last: CreateBundle spins until this is true, so any exception above leaves callers
-        // of CreateBundle waiting forever.
-        startChecked = true;
+        try
+        {
+            streamingAssetsLoader = new StremingAssetsLoader(this, streamingAssetsGroup, localGroup);
+            assetDownloader = (BaseDownloader)Activator.CreateInstance(typeof(T), this, remoteGroup, localGroup);
+            // StreamingAssets is checked first and never downloads, whatever the argument.
+            await streamingAssetsLoader.CheckAssets(false);
+            await assetDownloader.CheckAssets(download);
+            Debug.Log($"AssetGroupChecked\nremote:{remoteGroup.assetInfos.Count}\nlocal:{localGroup.assetInfos.Count}\nstreamingAssets:{streamingAssetsGroup.assetInfos.Count}");
+        }
+        finally
+        {
+            // Set last, even when the check throws: CreateBundle spins until this is true.
+            startChecked = true;
+        }
     }
 
     public async Task<AssetBundleManifest> LoadManifiest(AssetGroup assetGroup)

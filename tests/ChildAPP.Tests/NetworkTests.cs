@@ -164,6 +164,17 @@ public class NetworkTests : IClassFixture<NetworkTests.Net>
     }
 
     [Fact]
+    public void ADamagedShippedManifestLeavesBundlesLoadable()
+    {
+        NewStart();
+        File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "Android", "Android"), "");
+        var manager = new AssetUpdateManager(Remote, Local("ab-damaged"), "Android");
+        var check = manager.StartCheckAssets<AssetServerDownloader>(false);
+        Assert.True(Host.RunUntil(() => check.IsCompleted, 20));
+        Assert.Equal(new[] { "assets/bundleassets/shared/petskin.mat" }, AssetsOf(manager, "shared/petskin.unity3d"));
+    }
+
+    [Fact]
     public void Job10_WebImagesAreCachedUnderANameThatIsTheSameInEveryRun()
     {
         var sprite = Load<Sprite>("prop/table.png?x-oss-process=image/resize,p_90");
