@@ -98,7 +98,15 @@ public class AssetServerDownloader : BaseDownloader {
             }
         }
 
-        return await task;
+        try {
+            return await task;
+        } finally {
+            // A finished download is dropped, so a failed or cancelled one can be started again.
+            lock (DownloadingList) {
+                if (DownloadingList.TryGetValue(assetInfo.fullPath, out var running) && running == task)
+                    DownloadingList.Remove(assetInfo.fullPath);
+            }
+        }
     }
 
     private async Task<bool> StartDownload(AssetInfo assetInfo, AssetInfo local,

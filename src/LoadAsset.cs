@@ -175,7 +175,7 @@ public class BundleLoad : IDisposable
                 while (!request.isDone)
                 {
                     await Task.Delay(10);
-                    if (token.IsCancellationRequested) { return; }
+                    if (token.IsCancellationRequested) { loading = false; return; }
                 }
                 if (request.assetBundle != null)
                 {
@@ -195,9 +195,9 @@ public class BundleLoad : IDisposable
                     while (!op.isDone)
                     {
                         await Task.Delay(10);
-                        // Returning here leaves loading set to true, so a later Load on this
-                        // instance waits in the loop above.
-                        if (token.IsCancellationRequested) { webRequest1.Dispose(); return; }
+                        // Returning here clears loading, so a later Load on this instance does
+                        // not wait in the loop above for ever.
+                        if (token.IsCancellationRequested) { webRequest1.Dispose(); loading = false; return; }
                     }
 
                     if (webRequest1.isNetworkError || webRequest1.isHttpError)

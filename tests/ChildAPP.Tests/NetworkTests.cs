@@ -175,6 +175,27 @@ public class NetworkTests : IClassFixture<NetworkTests.Net>
     }
 
     [Fact]
+    public void AFailedDownloadIsTriedAgainAndADisposedLoadStartsAgain()
+    {
+        const string skin = "shared/petskin.unity3d";
+        var manager = Manager("ab-retry");
+        var proxy = HttpClient.DefaultProxy;
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:1", true);
+        try { Wait(manager.CreateBundle(skin)); }
+        finally { HttpClient.DefaultProxy = proxy; }
+        Assert.False(File.Exists(Path.Combine(Local("ab-retry"), skin)));
+        var load = Wait(manager.CreateBundle(skin));
+        Assert.True(File.Exists(Path.Combine(Local("ab-retry"), skin)));
+
+        // Disposed while its request runs, then started again through the shared registry.
+        var first = load.Start();
+        load.Dispose();
+        Wait(first);
+        Wait(Wait(manager.CreateBundle(skin)).Start());
+        Assert.NotNull(load.Bundle);
+    }
+
+    [Fact]
     public void Job10_WebImagesAreCachedUnderANameThatIsTheSameInEveryRun()
     {
         var sprite = Load<Sprite>("prop/table.png?x-oss-process=image/resize,p_90");
