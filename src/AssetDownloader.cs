@@ -37,7 +37,7 @@ public class AssetServerDownloader : BaseDownloader {
                     localAsset.hash = Hash128.Parse(File.ReadAllText(localAsset.fullPath + ".hash"));
                 }
 
-                if (localAsset.hash != default(Hash128))
+                if (localAsset.hash != default(Hash128) && !localGroup.assetInfos.Contains(localAsset))
                     localGroup.assetInfos.Add(localAsset);
             }
         }
@@ -120,7 +120,9 @@ public class AssetServerDownloader : BaseDownloader {
         }
 
         HttpClient httpClient = new HttpClient();
-        DownloadingClient.Add(httpClient);
+        lock (DownloadingClient) {
+            DownloadingClient.Add(httpClient);
+        }
         Directory.CreateDirectory(Path.GetDirectoryName(local.fullPath));
         FileStream fileStream = File.Create(local.fullPath + ".tmp");
         try {
@@ -138,7 +140,8 @@ public class AssetServerDownloader : BaseDownloader {
                 fileStream = null;
                 File.Move(local.fullPath + ".tmp", local.fullPath);
                 File.WriteAllText(local.fullPath + ".hash", assetInfo.hash.ToString());
-                localGroup.assetInfos.Add(local);
+                if (!localGroup.assetInfos.Contains(local))
+                    localGroup.assetInfos.Add(local);
                 return true;
             } else {
                 Debug.LogError((int) statecode + ":" + statecode.ToString());
@@ -149,8 +152,10 @@ public class AssetServerDownloader : BaseDownloader {
             Debug.LogException(e);
         } finally {
             if (httpClient != null) {
-                if (DownloadingClient.Contains(httpClient)) {
-                    DownloadingClient.Remove(httpClient);
+                lock (DownloadingClient) {
+                    if (DownloadingClient.Contains(httpClient)) {
+                        DownloadingClient.Remove(httpClient);
+                    }
                 }
 
                 try {
@@ -199,6 +204,8 @@ public class StremingAssetsLoader : BaseDownloader {
                         break;
                     }
                 }
+                // A small file can finish before any progress is seen; finished without error, it is there.
+                isHaveAsset = isHaveAsset || (!www.isNetworkError && !www.isHttpError);
 
                 www.Dispose();
 
