@@ -457,8 +457,8 @@ public class Resources
     }
 
     /// <summary>
-    /// The read finishes on a stream callback, so complete may run off the main thread, and the
-    /// stream is never closed here.
+    /// The read finishes on a stream callback, which closes the stream and posts complete, once,
+    /// back to the calling (main) thread, where Unity's API can be used.
     /// </summary>
     public static void LoadLocalFileAsync(string path, IList<string> ext, Action<byte[]> complete)
     {
@@ -466,6 +466,7 @@ public class Resources
         if (File.Exists(fullPath))
         {
             Debug.Log("Load FileAsync:" + path + "\n" +fullPath);
+            var context = System.Threading.SynchronizationContext.Current;
             try
             {
                 var stream = File.OpenRead(fullPath);
@@ -475,14 +476,14 @@ public class Resources
                 {
                     try
                     {
-                        stream.EndRead(ar);
-                        complete(bytes);
+                        using (stream) stream.EndRead(ar);
                     }
                     catch (Exception e)
                     {
                         Debug.LogException(e);
-                        complete(null);
+                        bytes = null;
                     }
+                    context.Post(_ => complete(bytes), null);
                 }, stream);
             }
             catch (Exception e)

@@ -66,8 +66,10 @@ public class ToolkitTests
         Assert.Equal("from file", Resources.LoadString("toolkit/conf"));
         string async = null;
         Resources.LoadStringAsync("toolkit/conf", s => async = s);
-        Assert.True(SpinWait.SpinUntil(() => async != null, 5000));
+        Assert.True(Host.RunUntil(() => async != null, 5));
         Assert.Equal("from file", async);
+        // The read has let go of the file.
+        using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
         File.Delete(file);
         Assert.Equal("from asset", Resources.LoadString("toolkit/conf"));
         Assert.Equal("", Resources.LoadString("toolkit/none"));
@@ -76,6 +78,11 @@ public class ToolkitTests
         var texture = Resources.LoadTexture("toolkit/pic");
         Assert.Equal((2, 1), (texture.width, texture.height));
         Assert.Equal(new Color(0, 0, 1, 1), texture.GetPixel(1, 0));
+        // The texture is made on the main thread, as Unity requires.
+        int thread = -1;
+        Resources.LoadTextureAsync("toolkit/pic", t => (texture, thread) = (t, Environment.CurrentManagedThreadId));
+        Assert.True(Host.RunUntil(() => thread != -1, 5));
+        Assert.Equal((Environment.CurrentManagedThreadId, 2), (thread, texture.width));
     }
 
     [Fact]
