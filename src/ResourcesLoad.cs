@@ -253,8 +253,7 @@ public class Resources
         var list = new List<SyncLoader>(syncLoaderList); //拷贝列表
         if (!list.Contains(DefaultResoucesLoad))
             list.Add(DefaultResoucesLoad);
-        // Unlike Load, this loop never stops early, so a later loader that returns data replaces
-        // the result of an earlier one.
+        // As in Load, the first loader that returns data wins, and the built-in loader runs last.
         foreach (var v in list)
         {
             UnityEngine.Object[] datas = null;
@@ -271,6 +270,9 @@ public class Resources
             {
                 data = datas.OfType<T>().ToArray();
             }
+
+            if (data != null && data.Length > 0)
+                break;
         }
 
         if (data != null)

@@ -86,6 +86,18 @@ public class ToolkitTests
     }
 
     [Fact]
+    public void LoadAllTakesTheFirstLoaderWithData()
+    {
+        TestWorld.Ensure();
+        Registry.Register("toolkit/all/a", new TextAsset("built-in"));
+        var bound = new TextAsset("bound");
+        SyncLoader loader = (path, type) => path == "toolkit/all" ? new UnityEngine.Object[] { bound } : null;
+        Resources.BindLoader(loader);
+        try { Assert.Equal(new[] { bound }, Resources.LoadAll<TextAsset>("toolkit/all")); }
+        finally { Resources.RemoveLoader(loader); }
+    }
+
+    [Fact]
     public void ImageLoadImageSetsTheSpriteAndFitsItsAspect()
     {
         TestWorld.Ensure();
