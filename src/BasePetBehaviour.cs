@@ -149,7 +149,7 @@ public class BasePetBehaviour : MonoBehaviour, IPointerClickHandler
 
     public void ResetAnimator()
     {
-        animator.Play("Idle", 0, 0);
+        animator.Play("idle", 0, 0);
         animator.Update(0);
     }
 

@@ -192,7 +192,7 @@ namespace UnityEngine
 
         public void Play(string stateName, int layer, float normalizedTime)
         {
-            state = string.Equals(stateName, restState, StringComparison.OrdinalIgnoreCase) ? null : stateName;
+            state = string.Equals(stateName, restState, StringComparison.Ordinal) ? null : stateName;
             stateStart = Time.time;
             advanced = normalizedTime * stateLength;
         }

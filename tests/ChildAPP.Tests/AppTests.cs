@@ -136,6 +136,9 @@ public class AppTests
         var played = animator.GetCurrentAnimatorStateInfo(0).normalizedTime;
         App.Tap(ExampleApp.PetPoint);
         Assert.True(animator.GetCurrentAnimatorStateInfo(0).normalizedTime > played);
+        // A reset sends the pet back to its resting (idle) state.
+        ExampleApp.Pet.ResetAnimator();
+        Assert.True(animator.GetCurrentAnimatorStateInfo(0).IsName(animator.restState));
     }
 
     [Fact]
