@@ -60,10 +60,10 @@ public abstract class IPlatformInterface : MonoBehaviour
         }
         else
         {
-            // The raw text is saved before parsing, so the file is written even if parsing then
-            // throws.
-            File.WriteAllText(Application.persistentDataPath + "/PetInfoList.json", json);
+            // The raw text is saved only once it parses, so a bad list never replaces the cached
+            // one that the next start reads.
             list = JsonMapper.ToObject<List<PetInfo>>(json);
+            File.WriteAllText(Application.persistentDataPath + "/PetInfoList.json", json);
         }
         context.Send((state) =>
         {
@@ -97,8 +97,8 @@ public abstract class IPlatformInterface : MonoBehaviour
         }
         else
         {
-            File.WriteAllText(Application.persistentDataPath + "/PropList.json", json);
             lst = JsonMapper.ToObject<PropItemList>(json);
+            File.WriteAllText(Application.persistentDataPath + "/PropList.json", json);
         }
         context.Send((state) =>
         {

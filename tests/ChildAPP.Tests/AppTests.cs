@@ -53,6 +53,12 @@ public class AppTests
         Assert.Equal("Mimi", AppManager.Appdata.studentPet.petInfo.nickName);
         App.Send("GetStudentHealthRecord", "{\"water\":[\"09:00\"]}");
         Until(() => Count("Drop") == 1);
+        // Lists that do not parse are not cached: the next start reads the last good ones.
+        App.Send("GetPetList", "[{\"petId\":");
+        App.Send("GetPropDataList", "{\"allProp\":");
+        Assert.Equal(PetList, File.ReadAllText(Path.Combine(Application.persistentDataPath, "PetInfoList.json")));
+        Assert.Equal(PropList, File.ReadAllText(Path.Combine(Application.persistentDataPath, "PropList.json")));
+        f.CloseToasts();
     }
 
     [Fact]
