@@ -12,18 +12,24 @@ using UnityEngine;
 public abstract class IPlatformInterface : MonoBehaviour
 {
     SynchronizationContext context = null;
+    OnEventDelegate onInitFinish;
     /// <summary>
-    /// Captures the constructing thread's context; host messages are handed to AppManager on that
+    /// Captures the main thread's context; host messages are handed to AppManager on that
     /// thread.
     /// </summary>
-    public IPlatformInterface()
+    protected virtual void Awake()
     {
         context = SynchronizationContext.Current;
-        // OnInit runs each time the InitFinish event fires.
-        EventCenter.Instance.AddListener("InitFinish", (info) =>
+        // OnInit runs each time the InitFinish event fires, until this component is destroyed.
+        EventCenter.Instance.AddListener("InitFinish", onInitFinish = (info) =>
         {
             OnInit();
         }, ListenerType.Default);
+    }
+
+    protected virtual void OnDestroy()
+    {
+        EventCenter.Instance.RemoveListener("InitFinish", onInitFinish);
     }
 
     protected abstract void OnInit();
