@@ -22,7 +22,7 @@ public static class RegexString
         /// </summary>
         Email,
         /// <summary>
-        /// "\\d{17}[\\d|x]|\\d{15}" 身份证号
+        /// "^(\\d{17}[\\dxX]|\\d{15})$" 身份证号
         /// </summary>
         Id,
         /// <summary>
@@ -84,9 +84,9 @@ public static class RegexString
     public const string regex_day = @"\d{4}(\-|\/|.)\d{1,2}\1\d{1,2}";
 
     /// <summary>
-    /// "\\d{17}[\\d|x]|\\d{15}" 身份证号
+    /// "^(\\d{17}[\\dxX]|\\d{15})$" 身份证号
     /// </summary>
-    public const string regex_identity = @"\d{17}[\d|x]|\d{15}";
+    public const string regex_identity = @"^(\d{17}[\dxX]|\d{15})$";
 
     /// <summary>
     /// "^[A-Za-z0-9_]+$" 字母，数字，下划线 

@@ -58,6 +58,8 @@ public class ToolkitDataTests
         Assert.Equal("", ((string)null).Match(IpV4));
         Assert.True("13812345678".IsMatch(Mobile));
         Assert.False("12812345678".IsMatch(Mobile));
+        Assert.True("11010519900101123X".IsMatch(Id) && "110105900101123".IsMatch(Id));
+        Assert.False("1101051990010112345".IsMatch(Id) || "ID 110105199001011234".IsMatch(Id) || "11010519900101123|".IsMatch(Id));
         Assert.Equal("", "!?".TryMatch(out var key));
         Assert.Equal(-1, (int)key);
 
