@@ -364,10 +364,11 @@ public static class TransformHelper
         var corners = new Vector3[4];
         rectTransform.GetWorldCorners(corners);
         var screenRect = new Rect();
-        if (camera == null)
+        // An overlay canvas has no camera: its world corners are already screen points.
+        if (camera == null && canvas.renderMode != RenderMode.ScreenSpaceOverlay)
             camera = canvas.worldCamera ?? Camera.main;
-        var min = camera.WorldToScreenPoint(corners[0]);
-        var max = camera.WorldToScreenPoint(corners[2]);
+        var min = RectTransformUtility.WorldToScreenPoint(camera, corners[0]);
+        var max = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
         screenRect.min = min;
         screenRect.max = max;
         return screenRect;

@@ -8,10 +8,14 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
+    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
     {
+        [SerializeField] RenderMode m_RenderMode;
         [SerializeField] Camera m_WorldCamera;
+        public RenderMode renderMode { get => m_RenderMode; set => m_RenderMode = value; }
         public Camera worldCamera { get => m_WorldCamera; set => m_WorldCamera = value; }
         public static void ForceUpdateCanvases() { }
     }

@@ -142,6 +142,7 @@ public class ToolkitPartsTests
         TestWorld.Ensure();
         var camera = new GameObject("tk camera").AddComponent<Camera>();
         var rect = (RectTransform)new GameObject("tk panel", typeof(RectTransform)).transform;
+        var overlay = new GameObject("tk overlay", typeof(RectTransform)).AddComponent<Canvas>();
         try
         {
             camera.fieldOfView = 90;
@@ -152,11 +153,16 @@ public class ToolkitPartsTests
             var expected = new Rect(Screen.width / 2f - side / 2, Screen.height / 2f - side / 2, side, side).ToString();
             Assert.Equal(expected, rect.ToScreenRect(camera).ToString());
             Assert.Equal(expected, rect.RectTransfromToScreenRect(camera).ToString());
+            // Without a camera, under an overlay canvas, the corners are already screen points.
+            rect.SetParent(overlay.transform, false);
+            rect.position = new Vector3(100, 200, 0);
+            Assert.Equal(new Rect(99, 199, 2, 2).ToString(), rect.ToScreenRect().ToString());
         }
         finally
         {
             DestroyImmediate(camera.gameObject);
             DestroyImmediate(rect.gameObject);
+            DestroyImmediate(overlay.gameObject);
         }
     }
 
