@@ -34,11 +34,12 @@ public class ObjectPool<T> where T : class
         try
         {
             // Idle objects are reused first; a null popped from the stack is dropped and the next
-            // one is tried, so a destroyed entry never reaches the caller.
+            // one is tried, so a destroyed entry never reaches the caller (a destroyed Unity
+            // object equals null only through Equals here, as T is generic).
             if (disableObj.Count > 0)
             {
                 go = disableObj.Pop();
-                if (go != null)
+                if (go != null && !go.Equals(null))
                 {
                     ToAlive(go);
                     return go;

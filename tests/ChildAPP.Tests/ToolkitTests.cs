@@ -258,6 +258,11 @@ public class ToolkitTests
             Assert.Same(first, pool.GetObject());
             var second = pool.GetObject();
             Assert.NotSame(first, second);
+            // An idle object destroyed from outside is skipped: a new live one is handed out.
+            pool.ReleaseObj(second);
+            DestroyImmediate(second);
+            var third = pool.GetObject();
+            Assert.True(third != null && third.activeSelf);
 
             pool.Destroy();
             Host.Frame();
