@@ -33,6 +33,8 @@ public class LogMgr
                     {
                         token.Cancel();
                         resetEvent.Set();
+                        // The lines still queued are written before the file is closed.
+                        writeTask?.Wait();
                         streamWriter?.Close();
                     });
                    
@@ -59,11 +61,16 @@ public class LogMgr
     private static async Task WriteTask()
     {
         await Task.Delay(1);
-        while (!token.IsCancellationRequested)
+        while (!token.IsCancellationRequested || logQueue.Count > 0)
         {
             while (logQueue.Count>0)
             {
-                await streamWriter.WriteLineAsync(logQueue.Dequeue());
+                string line;
+                lock (logQueue)
+                {
+                    line = logQueue.Dequeue();
+                }
+                await streamWriter.WriteLineAsync(line);
                 lock (logQueue)
                 {
                     if (logQueue.Count == 0)
@@ -73,7 +80,7 @@ public class LogMgr
                 }
             }
 
-            resetEvent.WaitOne();
+            WaitHandle.WaitAny(new WaitHandle[] { resetEvent, token.Token.WaitHandle });
         }
         
     }
