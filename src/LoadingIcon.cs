@@ -114,7 +114,8 @@ public class LoadingIcon : UIBehaviour
     {
         var loadingIcon = Create(parent);
         loadingIcon.gameObject.SetActive(true);
-        list.Add(loadingIcon);
+        if (!list.Contains(loadingIcon))
+            list.Add(loadingIcon);
         loadingIcon.Actions.Add(IsComplete);
         // Delay and background from the latest call replace the shared icon's; its elapsed time is
         // kept.
