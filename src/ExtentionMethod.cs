@@ -92,6 +92,8 @@ public static class ExtentionMethod
     public static FileInfo[] FindFiles(this DirectoryInfo directory,string key,string[] ex=null)
     {
         List<FileInfo> list = new List<FileInfo>();
+        // A key that is no valid pattern is matched as plain text only.
+        try { new Regex(key); } catch (ArgumentException) { key = Regex.Escape(key); }
         foreach (FileInfo item in directory.GetFiles())
         {
             // key is tried as a substring first, then as a regular expression, so "a.png" also
