@@ -51,6 +51,9 @@ public class AppTests
         Assert.Equal(PetList, File.ReadAllText(Path.Combine(Application.persistentDataPath, "PetInfoList.json")));
         Assert.Equal(PropList, File.ReadAllText(Path.Combine(Application.persistentDataPath, "PropList.json")));
         Assert.Equal("Mimi", AppManager.Appdata.studentPet.petInfo.nickName);
+        // A refresh that throws (no water list) does not stop the later ones.
+        App.Send("GetStudentHealthRecord", "{\"water\":null}");
+        App.Wait(0.1f);
         App.Send("GetStudentHealthRecord", "{\"water\":[\"09:00\"]}");
         Until(() => Count("Drop") == 1);
         // Lists that do not parse are not cached: the next start reads the last good ones.

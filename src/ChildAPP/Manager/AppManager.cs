@@ -335,11 +335,19 @@ namespace ChildAPP.Manager
             // The yield defers the refresh until after the current callback, so data that comes in
             // together is batched.
             await Task.Yield();
-            foreach (var ctrl in CtrlList)
+            try
             {
-                ctrl.Refresh();
+                // A controller that was not found is skipped; one that throws still lets later
+                // refreshes start.
+                foreach (var ctrl in CtrlList)
+                {
+                    ctrl?.Refresh();
+                }
             }
-            taskRefresh = null;
+            finally
+            {
+                taskRefresh = null;
+            }
         }
     }
 }
