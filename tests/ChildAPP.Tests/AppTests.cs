@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using ChildAPP.Controller;
 using ChildAPP.Manager;
 using ChildAPP.Model;
@@ -40,6 +41,11 @@ public class AppTests
         Assert.True(File.Exists(f.NewCacheFile));
         Assert.Equal(new[] { "runOnUiThread", "unityInitFinish (UI thread)" }, App.Parent.Calls.Take(2));
         Assert.True(f.Logged("AssetGroupChecked"));
+        // Off Android no platform interface is set; the cached lists are then left unread.
+        var android = AppManager.PlatformInterface;
+        AppManager.PlatformInterface = null;
+        try { typeof(AppManager).GetMethod("ReadData", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); }
+        finally { AppManager.PlatformInterface = android; }
     }
 
     [Fact]

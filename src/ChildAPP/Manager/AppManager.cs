@@ -86,15 +86,14 @@ namespace ChildAPP.Manager
         private static void ReadData()
         {
             var pInfo = Application.persistentDataPath + "/PetInfoList.json";
-            if (File.Exists(pInfo))
+            // Off Android there is no PlatformInterface to read the cached files with.
+            if (AppManager.PlatformInterface != null && File.Exists(pInfo))
             {
                 Debug.Log("读取PetInfoList " + pInfo);
-                // On platforms without PlatformInterface set, this throws when the cached file
-                // exists.
                 AppManager.PlatformInterface.GetPetList(File.ReadAllText(pInfo));
             }
             var pPaopao = Application.persistentDataPath + "/PropList.json";
-            if (File.Exists(pPaopao))
+            if (AppManager.PlatformInterface != null && File.Exists(pPaopao))
             {
                 Debug.Log("读取PropList " + pPaopao);
                 AppManager.PlatformInterface.GetPropDataList(File.ReadAllText(pPaopao));
