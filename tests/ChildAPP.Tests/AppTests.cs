@@ -110,6 +110,25 @@ public class AppTests
         Assert.Null(Field);
     }
 
+    class PendingPage : BaseUI { }
+
+    [Fact]
+    public void PageClosedWhileLoadingIsNotBuilt()
+    {
+        f.Ready();
+        Host.Assets(() => UnityEngine.Resources.Register("UI/PendingPage", Placeholders.UI("PendingPage", null)));
+        var closed = AppManager.UICtrl.ShowUI<PendingPage>();
+        AppManager.UICtrl.CloseUI<PendingPage>();
+        var page = AppManager.UICtrl.ShowUI<PendingPage>();
+        Until(() => page.gameObject != null);
+        App.Wait(0.2f);
+        Assert.Null(closed.gameObject);
+        AppManager.UICtrl.CloseUI<PendingPage>();
+        // Shown again from the loaded prefab, it is built at once.
+        Assert.NotNull(AppManager.UICtrl.ShowUI<PendingPage>().gameObject);
+        AppManager.UICtrl.CloseUI<PendingPage>();
+    }
+
     [Fact]
     public void Job5_NicknameKeepsLettersAndDigitsAndGoesToTheParent()
     {

@@ -37,6 +37,11 @@ namespace ChildAPP.Controller
             {
                 petInfoUI = ShowUI<PetInfoUI>();
             }
+            else if (petInfoUI != null && petInfoUI.gameObject == null)
+            {
+                // A page still loading cannot be hidden, so it is closed before its load shows it.
+                CloseUI<PetInfoUI>();
+            }
             else
             {
                 petInfoUI?.Hide();
@@ -62,8 +67,9 @@ namespace ChildAPP.Controller
             if (page == null)
             {
                 page = new T();
-                Resources.LoadAsync<GameObject>("UI/" + page.path, go => LoadUIComplete(page, go));
+                // Listed before loading, as a cached prefab completes the load at once.
                 pages.Add(page);
+                Resources.LoadAsync<GameObject>("UI/" + page.path, go => LoadUIComplete(page, go));
             }
             else
             {
@@ -78,7 +84,8 @@ namespace ChildAPP.Controller
         }
         void LoadUIComplete(BaseUI page, GameObject obj)
         {
-            if (obj != null)
+            // A page closed while it was loading is no longer in the list and is not built.
+            if (obj != null && pages.Contains(page))
             {
                 var instobj = Instantiate(obj, transform);
                 page.Awake(instobj);
