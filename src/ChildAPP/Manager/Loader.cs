@@ -100,6 +100,8 @@ namespace ChildAPP.Manager
                             File.WriteAllBytes(cachePath, request.downloadHandler.data);
                         }
                     }
+                    // The texture is kept; the request and its download handler are released.
+                    request.Dispose();
                     // Complete runs even on error, then with an empty array.
                     complete(objects.ToArray());
                 };
