@@ -89,6 +89,10 @@ namespace ChildAPP.Controller
             currentPet = (ChildAPP.Model.PetInfo)info.data;
             if (currentPet != null)
             {
+                // An earlier load still running is stopped, so it cannot clear loadPetCoroutine
+                // and close the loading icon before this one ends.
+                if (loadPetCoroutine != null)
+                    StopCoroutine(loadPetCoroutine);
                 loadPetCoroutine = StartCoroutine(LoadPet());
                 LoadingIcon.ShowLoading((AppManager.UICtrl.transform as RectTransform), () => loadPetCoroutine == null);
             }
