@@ -11,6 +11,7 @@ namespace ChildAPP.View
         private Image bg;
         private Image pet;
         private Toggle button;
+        private PetInfo shown;
 
         protected override void Awake()
         {
@@ -37,11 +38,12 @@ namespace ChildAPP.View
             // The default sprite shows until the async load finishes, so a reused entry never
             // shows the previous pet.
             pet.sprite = AppManager.UICtrl.defSprite;
+            shown = data;
             Resources.LoadAsync<Sprite>(AppManager.Appdata.GetPetUrl(data), (sprite) =>
             {
                 // The callback can run after the entry has been hidden or reused; in that case the
                 // result is dropped.
-                if (this.gameObject != null && this.gameObject.activeInHierarchy)
+                if (this.gameObject != null && this.gameObject.activeInHierarchy && shown == data)
                 {
                     pet.sprite = sprite;
                     // The ratio comes from the sprite rect, e.g. 300 by 200 gives 1.5.
