@@ -52,6 +52,7 @@ namespace ChildAPP.View
             if (AppManager.Mode != PetMode.HistoryPet)
             {
                 petInfo = null;
+                RefreshInfo();
                 return;
             }
             else
@@ -121,8 +122,8 @@ namespace ChildAPP.View
                 PetInfo item = petInfos[i];
                 ScrollItemPetInfo scrollItem;
                 // Existing children, the hidden template at index 0 among them, are reused before
-                // the pool is asked for more. Extra children left over from a longer list are not
-                // hidden here.
+                // the pool is asked for more. Extra children left over from a longer list are
+                // hidden below.
                 if (scrollRect.content.childCount > i)
                 {
                     scrollItem = scrollRect.content.GetChild(i).GetComponent<ScrollItemPetInfo>();
@@ -137,6 +138,10 @@ namespace ChildAPP.View
                     selectPetInfo = scrollItem;
                 }
                 LayoutRebuilder.MarkLayoutForRebuild(scrollItem.RectTransform());
+            }
+            for (int i = petInfos.Count; i < scrollRect.content.childCount; i++)
+            {
+                scrollRect.content.GetChild(i).gameObject.SetActive(false);
             }
             // The layout is rebuilt and the canvases updated before selecting, so the selected
             // entry already has its final size and position.
