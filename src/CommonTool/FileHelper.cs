@@ -27,9 +27,8 @@ namespace CommonTool
                     File.Delete(fs2[i].FullName);
                 }
             }
-            // OpenOrCreate does not truncate, so an existing file's bytes are overwritten from the
-            // start.
-            fs = new FileStream(fi.FullName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            // Create truncates, so an existing file of the same name starts empty.
+            fs = new FileStream(fi.FullName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
             Debug.Log("创建文件" + fi.Name);
             var writer = new StreamWriter(fs, Encoding.UTF8);
             writer.Flush();

@@ -216,5 +216,10 @@ public class ToolkitDataTests
         }
         Assert.Equal(10, Directory.GetFiles(dir).Length);
         Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "new.log")));
+        // A log of the same name with longer text is replaced, not overwritten from its start.
+        var again = Path.Combine(Folder("logs again"), "new.log");
+        File.WriteAllText(again, "an older, longer log");
+        using (var writer = FileHelper.CreatWriter(again, out var stream)) writer.Write("new");
+        Assert.Equal("new", File.ReadAllText(again));
     }
 }
