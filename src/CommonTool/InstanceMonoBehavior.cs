@@ -39,19 +39,19 @@ namespace CommonTool
             _instance = this as T;
         }
         /// <summary>
-        /// Destroys the stored instance and its GameObject. This runs on any instance being
-        /// destroyed and also clears the stored reference.
+        /// Destroys the stored instance and its GameObject and clears the stored reference, only
+        /// when the stored instance itself is destroyed; a second instance leaves them.
         /// </summary>
         protected virtual void OnDestroy()
         {
-            if (_instance != null)
+            if (_instance == this)
             {
                 GameObject g_vc = _instance.gameObject;
                 Destroy(_instance);
                 if (g_vc != null)
                     Destroy(g_vc);
+                _instance = default(T);
             }
-            _instance = default(T);
         }
     }
 }

@@ -75,6 +75,13 @@ public class ToolkitPartsTests
         var first = TkSingle.GetInstance();
         Assert.Equal("TkSingle", first.name);
         Assert.Same(first, TkSingle.GetInstance());
+        // A second one removes only itself.
+        var other = new GameObject("tk other");
+        other.AddComponent<TkSingle>();
+        Host.Frames(2);
+        Assert.True(first != null && other != null && other.GetComponent<TkSingle>() == null);
+        Assert.Same(first, TkSingle.GetInstance());
+        DestroyImmediate(other);
         DestroyImmediate(first.gameObject);
         Host.Frame();
         var second = TkSingle.GetInstance();
