@@ -167,6 +167,7 @@ namespace CommonTool
                 File.WriteAllText(path + ".hash", hash);
             }
             writeStream = File.OpenWrite(path + ".tmp");
+            Stream webStream = null;
             try
             {
                 if (writeStream.CanSeek)
@@ -190,10 +191,14 @@ namespace CommonTool
                 }
 
 
-                Stream webStream;
                 try
                 {
                     var r = (HttpWebResponse)await request.GetResponseAsync();
+                    // A server that ignores Range sends the whole body, which replaces the partial bytes.
+                    if (r.StatusCode != HttpStatusCode.PartialContent)
+                    {
+                        writeStream.SetLength(0);
+                    }
                     webStream = r.GetResponseStream();
                 }
                 catch (Exception e)
@@ -238,13 +243,17 @@ namespace CommonTool
 
                 }
             }
+            // A failed or cancelled read ends as cancelled: the streams are closed and finish
+            // receives null, and the .tmp and .hash stay for a resume.
             catch (WebException e)
             {
-                throw e;
+                webStream?.Close();
+                tokenSource.Cancel();
             }
             catch (Exception e)
             {
-                throw e;
+                webStream?.Close();
+                tokenSource.Cancel();
             }
             try
             {
@@ -254,8 +263,8 @@ namespace CommonTool
             {
             }
 
-            // The .hash is removed only on full completion, so a cancelled download can resume
-            // against the same hash later.
+            // The .hash is removed only on full completion, so a cancelled or failed download can
+            // resume against the same hash later.
             if (!tokenSource.IsCancellationRequested)
             {
                 if (File.Exists(path + ".hash"))

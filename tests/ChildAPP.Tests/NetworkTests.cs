@@ -293,15 +293,37 @@ public class NetworkTests : IClassFixture<NetworkTests.Net>
         Application.version = version;
     }
 
-    static string Download(string path)
+    static string Download(string path, string url = Remote + "/Android", int percent = 100)
     {
-        var request = new CommonTool.WebRequest(Remote + "/Android", path);
+        var request = new CommonTool.WebRequest(url, path);
         var done = new TaskCompletionSource<string>();
         request.finish += p => done.TrySetResult(p);
         request.Start();
         Assert.True(done.Task.Wait(20000));
-        Assert.Equal(100, request.GetProgress());
+        Assert.Equal(percent, request.GetProgress());
         return done.Task.Result;
+    }
+
+    /// <summary>A server of its own (loopback is not proxied) that ignores Range: it answers HEAD
+    /// and then GET with the whole length, and the GET with the body's first bytes.</summary>
+    static string Plain(byte[] body, int sent)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Task.Run(() =>
+        {
+            for (int i = 0; i < 2; i++)
+                using (var client = listener.AcceptTcpClient())
+                {
+                    var stream = client.GetStream();
+                    var request = new byte[4096];
+                    stream.Read(request);
+                    stream.Write(System.Text.Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                    if (request[0] == 'G') stream.Write(body, 0, sent);
+                }
+            listener.Stop();
+        });
+        return $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/Android";
     }
 
     [Fact]
@@ -337,5 +359,17 @@ public class NetworkTests : IClassFixture<NetworkTests.Net>
         CommonTool.WebRequest.Download(Remote + "/None", Local("dl/none"), results.Add);
         Assert.True(Host.RunUntil(() => results.Count == 2, 20));
         Assert.Equal(new[] { "404:NotFound", Local("dl/static") }, results.OrderBy(r => r.Length));
+    }
+
+    [Fact]
+    public void WebRequestStartsOverWhenRangeIsIgnoredAndEndsWhenTheConnectionDrops()
+    {
+        var served = File.ReadAllBytes(Www + "yoyo_project/parentAssets/Android/Android");
+        string path = Local("dl/norange");
+        Directory.CreateDirectory(Local("dl"));
+        File.WriteAllText(path + ".tmp", "XXXXXXXXXX");
+        Assert.Equal(path, Download(path, Plain(served, served.Length)));
+        Assert.Equal(served, File.ReadAllBytes(path));
+        Assert.Null(Download(Local("dl/dropped"), Plain(served, 0), 0));
     }
 }
