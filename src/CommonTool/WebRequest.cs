@@ -30,7 +30,7 @@ namespace CommonTool
 
         /// <summary>
         /// The callback runs on completion whatever the result; callers must check the request for
-        /// errors themselves.
+        /// errors themselves. The request is disposed once the callback returns.
         /// </summary>
         public static UnityWebRequestAsyncOperation Request(string url, string method, UploadHandler requestData, Action<UnityWebRequest> callBack, DownloadHandler downloadHandler = null, Dictionary<string, string> header = null, int timeout = 0)
         {
@@ -53,6 +53,7 @@ namespace CommonTool
             req.completed += delegate (AsyncOperation o)
             {
                 callBack(unityWebRequest);
+                unityWebRequest.Dispose();
             };
             return req;
         }
@@ -132,6 +133,7 @@ namespace CommonTool
                 {
                     hash = RegexString.Match(hash, RegexString.RegexName.Hex32);
                 }
+                res.Close();
             }
             catch (Exception e)
             {
