@@ -58,10 +58,9 @@ namespace ZALRIZA
             if (genericType.IsPrimitive || genericType == typeof(string) || genericType.IsDefined(typeof(SerializableAttribute), false))
             {
                 var url = BaseURL + requestData.subUrl;
-                // Builds flat JSON from the request's dictionary. String values are quoted and
-                // everything else is written through ToString, so {a=1, b="x"} becomes
-                // {"a":1,"b":"x"}.
-                var Json = "{" + string.Join(",", requestData.ToDictionary().Select(kv => "\"" + kv.Key + "\":" + (kv.Value is string ? "\"" + kv.Value + "\"" : kv.Value)).ToArray()) + "}";
+                // Writes the request's dictionary as JSON, whatever the culture, so {a=1, b="x"}
+                // becomes {"a":1,"b":"x"}.
+                var Json = Newtonsoft.Json.JsonConvert.SerializeObject(requestData.ToDictionary());
 
 
                 var webRequest = UnityWebRequest.Post(url, "");

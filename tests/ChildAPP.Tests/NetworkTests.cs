@@ -233,11 +233,11 @@ public class NetworkTests : IClassFixture<NetworkTests.Net>
         var caller = new Caller();
         ResponseData<string> changed = null;
         ResponseData<StudentPet> pet = null;
-        caller.SendChangeNickName(7, "Nova", r => changed = r);
+        caller.SendChangeNickName(7, "\"Nova\"", r => changed = r);
         Assert.True(Host.RunUntil(() => changed != null, 20));
         caller.GetStudentPetInfo(7, 1, r => pet = r);
         Assert.True(Host.RunUntil(() => pet != null, 20));
-        Assert.Equal("Nova", pet.data.petInfo.nickName);
+        Assert.Equal("\"Nova\"", pet.data.petInfo.nickName);
 
         ResponseData<UploadCallbackData> upload = null;
         TELVELIO.UploadImage("net-upload.png", File.ReadAllBytes(Www + "prop/table.png"), 7, r => upload = r);
