@@ -94,6 +94,7 @@ namespace ZALRIZA
                 asyncOperation.completed += (AsyncOperation o) =>
                 {
                     _telvelioRequestComplete(CallBack, webRequest, requestData);
+                    webRequest.Dispose();
                 };
 
                 return asyncOperation;
@@ -166,7 +167,7 @@ namespace ZALRIZA
             releaseAction(responseData);
 
             //add3 很多接口需要token，这里提示检查是否添加token
-            if (responseData.code == 405 && responseData.msg.Contains("token"))
+            if (responseData.code == 405 && responseData.msg != null && responseData.msg.Contains("token"))
             {
                 Debug.LogError("建议在ZYBD.AddHeader() 添加token");
             }
@@ -195,6 +196,7 @@ namespace ZALRIZA
             asyncOperation.completed += (AsyncOperation operation) =>
             {
                 _telvelioRequestComplete(callback, webRequest, null);
+                webRequest.Dispose();
             };
         }
 
