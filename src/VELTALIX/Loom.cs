@@ -108,6 +108,7 @@ namespace VELTALIX
 
         private static bool initialized; //是否初始化
         private static int mainThreadId; //主线程ID
+        private static float frameTime; //Time.time of the latest frame, for threads that cannot read Time
 
         public static bool IsMainThread //是否在主线程
         {
@@ -170,7 +171,7 @@ namespace VELTALIX
                 if (Current != null)
                     lock (Current._delayed)
                     {
-                        Current._delayed.Add(new DelayedQueueItem { time = Time.time + time, action = action });
+                        Current._delayed.Add(new DelayedQueueItem { time = (IsMainThread ? Time.time : frameTime) + time, action = action });
                     }
             }
             else
@@ -248,6 +249,7 @@ namespace VELTALIX
         {
             // Work is copied out under the lock and run after the lock is released, so an action
             // can queue more work without deadlock. That new work runs next frame.
+            frameTime = Time.time;
             lock (_actions)
             {
                 _currentActions.Clear();

@@ -14,7 +14,8 @@ namespace UnityEngine
 {
     public static class Time
     {
-        public static float time { get; internal set; }
+        static float s_Time;
+        public static float time { get { Host.CheckMainThread("get_time"); return s_Time; } internal set => s_Time = value; }
         public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }

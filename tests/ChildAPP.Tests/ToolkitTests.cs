@@ -172,13 +172,19 @@ public class ToolkitTests
         Host.Frame();
         int ranOn = 0;
         float queuedAt = Time.time, delayedAt = -1;
+        Exception error = null;
         var worker = new Thread(() =>
         {
-            Loom.QueueOnMainThread(() => ranOn = Thread.CurrentThread.ManagedThreadId);
-            Loom.QueueOnMainThread(() => delayedAt = Time.time, 0.2f);
+            try
+            {
+                Loom.QueueOnMainThread(() => ranOn = Thread.CurrentThread.ManagedThreadId);
+                Loom.QueueOnMainThread(() => delayedAt = Time.time, 0.2f);
+            }
+            catch (Exception e) { error = e; }
         });
         worker.Start();
         worker.Join();
+        Assert.Null(error);
         Assert.Equal(0, ranOn);
         Host.Frame();
         Assert.Equal(Thread.CurrentThread.ManagedThreadId, ranOn);
