@@ -258,7 +258,14 @@ namespace VELTALIX
             }//_actions执行后清空
             foreach (var a in _currentActions)
             {
-                a.action();
+                try
+                {
+                    a.action();
+                }
+                catch (Exception e)
+                {
+                    UnityEngine.Debug.LogException(e);
+                }
             }
 
             lock (_delayed)
@@ -276,7 +283,14 @@ namespace VELTALIX
             foreach (var delayed in _currentDelayed)
             {
                 UnityEngine.Debug.Log("Loom Invoke " + delayed.action.Method.DeclaringType + "." + delayed.action.Method.Name + "\n" + delayed.trace);
-                delayed.action();
+                try
+                {
+                    delayed.action();
+                }
+                catch (Exception e)
+                {
+                    UnityEngine.Debug.LogException(e);
+                }
             }//_currentDelayed 中的action执行完毕
         }
     }

@@ -173,11 +173,15 @@ public class ToolkitTests
         int ranOn = 0;
         float queuedAt = Time.time, delayedAt = -1;
         Exception error = null;
+        // A throwing action does not cost the others of its frame.
+        Action fail = () => throw new InvalidOperationException("tk loom");
         var worker = new Thread(() =>
         {
             try
             {
+                Loom.QueueOnMainThread(fail);
                 Loom.QueueOnMainThread(() => ranOn = Thread.CurrentThread.ManagedThreadId);
+                Loom.QueueOnMainThread(fail, 0.2f);
                 Loom.QueueOnMainThread(() => delayedAt = Time.time, 0.2f);
             }
             catch (Exception e) { error = e; }
