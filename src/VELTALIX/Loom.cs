@@ -159,8 +159,8 @@ namespace VELTALIX
         /// <param name="time">时间</param>
         public static void QueueOnMainThread(Action action, float time)
         {
-            // When called on the main thread, the action runs at once and time is not applied.
-            if (IsMainThread)
+            // When called on the main thread with no delay, the action runs at once.
+            if (IsMainThread && time == 0)
             {
                 action();
                 return;

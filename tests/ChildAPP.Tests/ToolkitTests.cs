@@ -195,6 +195,15 @@ public class ToolkitTests
         Assert.Equal(-1, delayedAt);
         Assert.True(Host.RunUntil(() => delayedAt >= 0, 5));
         Assert.True(delayedAt - queuedAt >= 0.2f - 1e-4f);
+
+        // The main thread's delayed action waits too.
+        Assert.True(Loom.IsMainThread);
+        float mainAt = -1;
+        queuedAt = Time.time;
+        Loom.QueueOnMainThread(() => mainAt = Time.time, 0.1f);
+        Assert.Equal(-1, mainAt);
+        Assert.True(Host.RunUntil(() => mainAt >= 0, 5));
+        Assert.True(mainAt - queuedAt >= 0.1f - 1e-4f);
     }
 
     [Fact]
