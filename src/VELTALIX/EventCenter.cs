@@ -70,14 +70,15 @@ namespace VELTALIX
         }
 
         /// <summary>
-        /// The key joins the target's full type name, its type GUID and the method name. The target
-        /// instance is not part of it.
+        /// The key joins the target's full type name (for a static method, its declaring type's), its
+        /// type GUID and the method name. The target instance is not part of it.
         /// </summary>
         private string GetListenerName(OnEventDelegate e)
         {
             //Target - 由其定义方法的类的实例或空的静态方法
             //GUID - 为此实例生成的GUID
-            return e.Target.GetType().FullName + "_" + e.Target.GetType().GUID + "_" + e.Method.Name;
+            var type = e.Target == null ? e.Method.DeclaringType : e.Target.GetType();
+            return type.FullName + "_" + type.GUID + "_" + e.Method.Name;
         }
 
         /// <summary>

@@ -19,6 +19,20 @@ public class EventCenterTests
         Assert.Equal(new object[] { 1 }, received);
     }
 
+    static object fromStatic;
+    static void OnStatic(EventInfo info) => fromStatic = info.data;
+
+    [Fact]
+    public void StaticMethodListenersAreAddedAndRemovedToo()
+    {
+        var center = EventCenter.Instance;
+        center.AddListener("ec.static", OnStatic);
+        center.DispatchEvent("ec.static", 1);
+        Assert.True(center.RemoveListener("ec.static", OnStatic));
+        center.DispatchEvent("ec.static", 2);
+        Assert.Equal(1, fromStatic);
+    }
+
     [Fact]
     public void SameMethodOfTheSameTypeIsAddedOnce()
     {
