@@ -151,6 +151,11 @@ namespace VELTALIX
             {
                 // Every listener receives the same info object.
                 dicEventListener[eventKey][i].callback(info);
+                // A callback may remove this event. Dispatch then stops, as in the other overload.
+                if (!IsHaveEvent(eventKey))
+                {
+                    return;
+                }
                 if (dicEventListener[eventKey][i].listenerType.Equals(ListenerType.Single))
                 {
                     delList.Add(dicEventListener[eventKey][i]);

@@ -77,5 +77,9 @@ public class EventCenterTests
         center.AddListener("ec.stop", OnEvent);
         center.DispatchEvent("ec.stop", 1);
         Assert.Equal(new object[] { "first" }, received);
+        center.AddListener("ec.stop2", info => center.RemoveListener("ec.stop2"));
+        center.AddListener("ec.stop2", OnEvent);
+        center.DispatchEvent("ec.stop2", new EventInfo("ec.stop2", 2));
+        Assert.Equal(new object[] { "first" }, received);
     }
 }
