@@ -61,8 +61,8 @@ namespace VELTALIX
             }
             else
             {
-                AudioMgr.Instance.PlaySound(name);
-                waitTime = AudioMgr.Instance.s_asSound.clip.length + delayTime; ;
+                float length = AudioMgr.Instance.PlaySound(name);
+                waitTime = length + delayTime;
             }
             yield return new WaitForSeconds(waitTime);
             action();

@@ -136,6 +136,15 @@ public class ToolkitTests
             Assert.True(Host.RunUntil(() => calledAt >= 0, 5));
             Assert.True(calledAt - start >= 0.3f - 1e-4f, "called after " + (calledAt - start));
             Assert.False(AudioMgr.Instance.SoundPlaying());
+
+            // A clip that is not found waits only the delay, be the source's clip none or an older one.
+            foreach (var old in new[] { null, AudioClip.Create("tk_long", 100000, 1, 10000, false) })
+            {
+                AudioMgr.Instance.s_asSound.clip = old;
+                bool called = false;
+                caller.PlayAndCall("tk_none", () => called = true);
+                Assert.True(Host.RunUntil(() => called, 2));
+            }
         }
         finally { DestroyImmediate(caller.gameObject); }
     }
