@@ -44,6 +44,8 @@ namespace VELTALIX
         Coroutine cor;
         public void PlayAndCall(string name, Action action, float delayTime = 0)
         {
+            if (cor != null)
+                StopCoroutine(cor);
             cor = StartCoroutine(CallAction(name, action, delayTime));
         }
 
@@ -65,8 +67,8 @@ namespace VELTALIX
                 waitTime = length + delayTime;
             }
             yield return new WaitForSeconds(waitTime);
-            action();
             cor = null;
+            action();
         }
         /// <summary>
         /// Stops the sound even when no coroutine is running; cor itself is not cleared here.

@@ -145,6 +145,15 @@ public class ToolkitTests
                 caller.PlayAndCall("tk_none", () => called = true);
                 Assert.True(Host.RunUntil(() => called, 2));
             }
+
+            // A call replaces the earlier one, also from its action, and StopPlayAndCall stops the last.
+            int calls = 0;
+            caller.PlayAndCall("tk_beep", () => calls++);
+            caller.PlayAndCall("", () => caller.PlayAndCall("tk_beep", () => calls++));
+            Host.Frame();
+            caller.StopPlayAndCall();
+            Host.RunUntil(() => calls > 0, 0.5f);
+            Assert.Equal(0, calls);
         }
         finally { DestroyImmediate(caller.gameObject); }
     }
