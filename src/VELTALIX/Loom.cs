@@ -193,11 +193,11 @@ namespace VELTALIX
         {
             Initialize();
             //等待直到小于最大线程
-            while (numThreads >= maxThreads)
+            while (Interlocked.Increment(ref numThreads) > maxThreads)
             {
+                Interlocked.Decrement(ref numThreads);
                 Thread.Sleep(1);
             }
-            Interlocked.Increment(ref numThreads);
             ThreadPool.QueueUserWorkItem(RunAction, a);
             // Always returns null. The work item has no Thread of its own.
             return null;
