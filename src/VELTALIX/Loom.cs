@@ -30,7 +30,7 @@ namespace VELTALIX
                 trace = new StringBuilder();
                 // Walks from the outermost frame inward and inserts each frame at the front, so
                 // the text lists the innermost caller first. Leading System frames are skipped,
-                // and the walk stops at Loom's own frame.
+                // and the walk stops at Loom's QueueOnMainThread frame.
                 for (var i = stackTrace.FrameCount - 1; i >= 0; i--)
                 {
                     var frame = stackTrace.GetFrame(i);
@@ -46,7 +46,7 @@ namespace VELTALIX
                     if (this.trace.Length == 0 && declaringNamespace != null && declaringNamespace.StartsWith("System"))
                         continue;
 
-                    if (type == typeof(Loom))
+                    if (type == typeof(Loom) && method.Name == nameof(QueueOnMainThread))
                         break;
 
                     // Outside the editor, unless Log stack traces are set to Full, the buffer is
