@@ -61,6 +61,7 @@ public class ToolkitTests
     public void LoadStringAndLoadTexturePreferAPersistentFileToTheAsset()
     {
         TestWorld.Ensure();
+        Host.Frame(); // this thread becomes the main thread
         Registry.Register("toolkit/conf", new TextAsset("from asset"));
         var file = Persistent("toolkit/conf.json", System.Text.Encoding.UTF8.GetBytes("from file"));
         Assert.Equal("from file", Resources.LoadString("toolkit/conf"));
