@@ -101,7 +101,7 @@ namespace VELTALIX
                 // Starts from the beginning even when the same clip is already on this source.
                 s_asSound.time = 0;
                 s_asSound.Play();
-                return clip.length;//add4 返回音频长度
+                return clip.length;//返回音频长度
             }
             else
             {

@@ -166,7 +166,7 @@ namespace ZALRIZA
             responseData.requestData = request;
             releaseAction(responseData);
 
-            //add3 很多接口需要token，这里提示检查是否添加token
+            //很多接口需要token，这里提示检查是否添加token
             if (responseData.code == 405 && responseData.msg != null && responseData.msg.Contains("token"))
             {
                 Debug.LogError("建议在ZYBD.AddHeader() 添加token");

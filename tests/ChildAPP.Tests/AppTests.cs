@@ -15,7 +15,7 @@ using Xunit;
 using ZALRIZA;
 using static AppFixture;
 
-/// <summary>Jobs 1 to 8 and the rules they rest on, driven as the parent app and the user would.</summary>
+/// <summary>The app as a whole and the rules it rests on, driven as the parent app and the user would.</summary>
 [Collection("App")]
 public class AppTests
 {
@@ -27,7 +27,7 @@ public class AppTests
     public AppTests(AppFixture fixture) { f = fixture; }
 
     [Fact]
-    public void Job1_StartUpInitsTheAppAndTellsTheParent()
+    public void StartUpInitsTheAppAndTellsTheParent()
     {
         f.Ready();
         Assert.True(f.Logged("SystemInfos :\nplatform:Android"));
@@ -49,7 +49,7 @@ public class AppTests
     }
 
     [Fact]
-    public void Job2_ParentDataIsSortedCachedAndRefreshesTheControllers()
+    public void ParentDataIsSortedCachedAndRefreshesTheControllers()
     {
         f.Ready();
         Assert.Equal(new[] { "M01", "M02", "M03" }, AppManager.Appdata.PetInfoList.Select(p => p.mapNumber));
@@ -71,7 +71,7 @@ public class AppTests
     }
 
     [Fact]
-    public void Job3_MyPetShowsMapPetWaterPropsAndNickname()
+    public void MyPetShowsMapPetWaterPropsAndNickname()
     {
         f.Ready();
         Assert.Equal("bg_M01", Sprite("BG"));
@@ -92,7 +92,7 @@ public class AppTests
     }
 
     [Fact]
-    public void Job4_HistoryListsThePetsAndShowsTheChosenOne()
+    public void HistoryListsThePetsAndShowsTheChosenOne()
     {
         f.Ready();
         App.Send("SetMode", "HistoryPet");
@@ -130,7 +130,7 @@ public class AppTests
     }
 
     [Fact]
-    public void Job5_NicknameKeepsLettersAndDigitsAndGoesToTheParent()
+    public void NicknameKeepsLettersAndDigitsAndGoesToTheParent()
     {
         f.Ready();
         App.Type("Bob_1 !");
@@ -153,7 +153,7 @@ public class AppTests
     }
 
     [Fact]
-    public void Job6_TapPlaysATriggerAndItsSoundOnlyWhileThePetRests()
+    public void TapPlaysATriggerAndItsSoundOnlyWhileThePetRests()
     {
         f.Ready();
         Until(() => !ExampleApp.Pet.animator.GetCurrentAnimatorStateInfo(0).IsName("jump") && !ExampleApp.Pet.animator.GetCurrentAnimatorStateInfo(0).IsName("wave"));
@@ -176,7 +176,7 @@ public class AppTests
     }
 
     [Fact]
-    public void Job7_DragStartingOnThePetTurnsItAboutY()
+    public void DragStartingOnThePetTurnsItAboutY()
     {
         f.Ready();
         var pet = ExampleApp.Pet.transform;
@@ -190,7 +190,7 @@ public class AppTests
     }
 
     [Fact]
-    public void Job8_AlertsShowAsToastsAndBackClosesTheEarliestShown()
+    public void AlertsShowAsToastsAndBackClosesTheEarliestShown()
     {
         f.Ready();
         f.CloseToasts();

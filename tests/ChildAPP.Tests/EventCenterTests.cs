@@ -12,10 +12,10 @@ public class EventCenterTests
     public void ListenersGetTheDispatchedDataUntilRemoved()
     {
         var center = EventCenter.Instance;
-        center.AddListener("ec.job", OnEvent);
-        center.DispatchEvent("ec.job", 1);
-        Assert.True(center.RemoveListener("ec.job", OnEvent));
-        center.DispatchEvent("ec.job", 2);
+        center.AddListener("ec.listen", OnEvent);
+        center.DispatchEvent("ec.listen", 1);
+        Assert.True(center.RemoveListener("ec.listen", OnEvent));
+        center.DispatchEvent("ec.listen", 2);
         Assert.Equal(new object[] { 1 }, received);
     }
 

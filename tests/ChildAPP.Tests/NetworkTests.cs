@@ -16,7 +16,7 @@ using Xunit;
 using ZALRIZA;
 
 /// <summary>
-/// Jobs 9, 10, 11 and 17 against the server stand-in, started on a free loopback port and reached
+/// Asset update, web images, the backend client and WebRequest against the server stand-in, started on a free loopback port and reached
 /// as the proxy, as the app reaches it through http_proxy.
 /// </summary>
 public class NetworkTests : IClassFixture<NetworkTests.Net>
@@ -107,24 +107,24 @@ public class NetworkTests : IClassFixture<NetworkTests.Net>
     }
 
     [Fact]
-    public void Job9_BundlesAreDownloadedWithTheirHashAndReusedOnTheNextStart()
+    public void BundlesAreDownloadedWithTheirHashAndReusedOnTheNextStart()
     {
         const string skin = "shared/petskin.unity3d", pet = "pet/bundlepet.unity3d";
-        AppManager.assetUpdateManager = Manager("ab-job9", Ship(skin, RemoteHash(skin), "assets/bundleassets/shared/petskin.mat"));
+        AppManager.assetUpdateManager = Manager("ab-reuse", Ship(skin, RemoteHash(skin), "assets/bundleassets/shared/petskin.mat"));
         Assert.Same(BundlePet, Load<GameObject>("Pet/BundlePet"));
         Assert.Equal(new[] { skin, pet }, AssetBundle.GetAllLoadedAssetBundles().Select(b => b.name));
         foreach (var bundle in new[] { skin, pet })
-            Assert.Equal(RemoteHash(bundle), File.ReadAllText(Path.Combine(Local("ab-job9"), bundle + ".hash")));
+            Assert.Equal(RemoteHash(bundle), File.ReadAllText(Path.Combine(Local("ab-reuse"), bundle + ".hash")));
 
         var log = new List<string>();
         Application.LogCallback collect = (text, trace, type) => { lock (log) log.Add(text); };
         Application.logMessageReceivedThreaded += collect;
-        var next = Manager("ab-job9", Ship(skin, RemoteHash(skin), "assets/bundleassets/shared/petskin.mat"));
+        var next = Manager("ab-reuse", Ship(skin, RemoteHash(skin), "assets/bundleassets/shared/petskin.mat"));
         var load = Wait(next.CreateBundle("pet/bundlepet"));
         Wait(load.Start());
         Application.logMessageReceivedThreaded -= collect;
         Assert.Same(BundlePet, load.LoadAsset("pet/bundlepet", typeof(GameObject)));
-        Assert.Contains(log, l => l.Contains("ab-job9/pet/bundlepet.unity3d"));
+        Assert.Contains(log, l => l.Contains("ab-reuse/pet/bundlepet.unity3d"));
         Assert.DoesNotContain(log, l => l.Contains("Download Task"));
     }
 
@@ -196,7 +196,7 @@ public class NetworkTests : IClassFixture<NetworkTests.Net>
     }
 
     [Fact]
-    public void Job10_WebImagesAreCachedUnderANameThatIsTheSameInEveryRun()
+    public void WebImagesAreCachedUnderANameThatIsTheSameInEveryRun()
     {
         var sprite = Load<Sprite>("prop/table.png?x-oss-process=image/resize,p_90");
         Assert.Equal(new Rect(0, 0, 4, 2), sprite.rect);
@@ -218,7 +218,7 @@ public class NetworkTests : IClassFixture<NetworkTests.Net>
     }
 
     [Fact]
-    public void Job11_CallerRequestsTheBackend()
+    public void CallerRequestsTheBackend()
     {
         ResponseData<List<PetInfo>> pets = null;
         new Caller().GetPetList(r => pets = r);
@@ -327,9 +327,9 @@ public class NetworkTests : IClassFixture<NetworkTests.Net>
     }
 
     [Fact]
-    public void Job17_WebRequestDownloadsToAFile()
+    public void WebRequestDownloadsToAFile()
     {
-        string path = Local("dl/job17");
+        string path = Local("dl/file");
         Directory.CreateDirectory(Local("dl"));
         Assert.Equal(path, Download(path));
         Assert.Equal(File.ReadAllBytes(Www + "yoyo_project/parentAssets/Android/Android"), File.ReadAllBytes(path));

@@ -12,7 +12,7 @@ using Xunit;
 using static UnityEngine.Object;
 using static RegexString.RegexName;
 
-/// <summary>Jobs 18 and 19: the serializers and data helpers, and the logs.</summary>
+/// <summary>The serializers and data helpers, and the logs.</summary>
 public class ToolkitDataTests
 {
     public class TkData { public int level; public string name; }
@@ -26,7 +26,7 @@ public class ToolkitDataTests
         return Directory.CreateDirectory(dir).FullName;
     }
 
-    // ---- job 18: Serializer and the data helpers ----
+    // ---- Serializer and the data helpers ----
 
     [Fact]
     public void SerializerWritesXmlAndReadsJsonOrXmlByTheFirstCharacter()
@@ -181,7 +181,7 @@ public class ToolkitDataTests
         Assert.Equal(-90f, ExtentionMath.DeltaAngle(-450, 0));
     }
 
-    // ---- job 19: the logs ----
+    // ---- the logs ----
 
     [Fact]
     public void LogMgrAppendsTimedLinesToOperLog()

@@ -10,7 +10,7 @@ using Xunit;
 using static UnityEngine.Object;
 using Registry = UnityEngine.Resources;
 
-/// <summary>Job 20: the behaviours and small parts, in the running player.</summary>
+/// <summary>The behaviours and small parts, in the running player.</summary>
 public class ToolkitPartsTests
 {
     public class TkSingle : InstanceMonoBehavior<TkSingle> { }

@@ -10,7 +10,7 @@ using Xunit;
 using static UnityEngine.Object;
 using Registry = UnityEngine.Resources;
 
-/// <summary>Jobs 12, 14, 15 and 16 in the running player (13 is in EventCenterTests, 17 in NetworkTests).</summary>
+/// <summary>Loading, sound, scheduling and pools in the running player.</summary>
 public class ToolkitTests
 {
     public class TkCaller : BaseMonoBehaviour<TkCaller> { }
@@ -25,7 +25,7 @@ public class ToolkitTests
         return path;
     }
 
-    // ---- job 12: ResourcesLoad ----
+    // ---- ResourcesLoad ----
 
     [Fact]
     public void LoadAsyncTriesTheBoundLoadersInTurnAndCachesUntilUnloaded()
@@ -121,7 +121,7 @@ public class ToolkitTests
         finally { DestroyImmediate(image.gameObject); }
     }
 
-    // ---- job 14: AudioMgr and BaseMonoBehaviour.PlayAndCall ----
+    // ---- AudioMgr and BaseMonoBehaviour.PlayAndCall ----
 
     [Fact]
     public void PlayAndCallCallsBackWhenTheSoundAndTheDelayHavePassed()
@@ -181,7 +181,7 @@ public class ToolkitTests
         Assert.False(audio.SoundEffect1Playing());
     }
 
-    // ---- job 15: Loom, MonoMgr, WaitTimeMgr, WaitForFrame ----
+    // ---- Loom, MonoMgr, WaitTimeMgr, WaitForFrame ----
 
     [Fact]
     public void LoomRunsAWorkersActionsOnTheMainThreadOnLaterFrames()
@@ -275,7 +275,7 @@ public class ToolkitTests
         Assert.Equal(new[] { 2, 3 }, waited);
     }
 
-    // ---- job 16: the pools ----
+    // ---- the pools ----
 
     [Fact]
     public void GameObjectPoolReusesAReleasedObject()
