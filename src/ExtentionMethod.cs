@@ -179,13 +179,13 @@ public static class ExtentionMethod
     /// </summary>
     public static Texture2D ScaleTexture(this Texture2D source, float size)
     {
-        Texture2D result = new Texture2D(Mathf.CeilToInt(source.width * size), Mathf.CeilToInt((float)source.height * size), source.format, false);
+        Texture2D result = new Texture2D(Mathf.CeilToInt(source.width * size), Mathf.CeilToInt(source.height * size), source.format, false);
 
         for (int i = 0; i < result.height; i++)
         {
             for (int j = 0; j < result.width; j++)
             {
-                Color newColor = source.GetPixelBilinear((float)j / (float)result.width, (float)i / (float)result.height);
+                Color newColor = source.GetPixelBilinear((float)j / result.width, (float)i / result.height);
                 result.SetPixel(j, i, newColor);
             }
         }
@@ -204,7 +204,7 @@ public static class ExtentionMethod
         {
             for (int j = 0; j < result.width; j++)
             {
-                Color newColor = source.GetPixelBilinear((float)j / (float)result.width, (float)i / (float)result.height);
+                Color newColor = source.GetPixelBilinear((float)j / result.width, (float)i / result.height);
                 result.SetPixel(j, i, newColor);
             }
         }

@@ -39,7 +39,7 @@ namespace CommonTool
             double number = 0;
             try
             {
-                number = (double)(arg);
+                number = arg;
             }
             catch (Exception e)
             {

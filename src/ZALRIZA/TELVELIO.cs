@@ -114,7 +114,7 @@ namespace ZALRIZA
 
             if (webRequest.isHttpError || webRequest.isNetworkError)
             {
-                responseData = new ResponseData<T>((int)webRequest.responseCode, webRequest.error + " " + (System.Net.HttpStatusCode)(int)webRequest.responseCode, null);
+                responseData = new ResponseData<T>((int)webRequest.responseCode, webRequest.error + " " + (System.Net.HttpStatusCode)webRequest.responseCode, null);
             }
             else
             {
@@ -141,7 +141,7 @@ namespace ZALRIZA
                 {
                     // When parsing fails or the body is empty, the result is built from the HTTP
                     // status code, with data null.
-                    responseData = new ResponseData<T>((int)webRequest.responseCode, webRequest.error + " " + (System.Net.HttpStatusCode)(int)webRequest.responseCode, null);
+                    responseData = new ResponseData<T>((int)webRequest.responseCode, webRequest.error + " " + (System.Net.HttpStatusCode)webRequest.responseCode, null);
                 }
             }
             //test log

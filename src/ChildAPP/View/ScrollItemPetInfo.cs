@@ -47,7 +47,7 @@ namespace ChildAPP.View
                 {
                     pet.sprite = sprite;
                     // The ratio comes from the sprite rect, e.g. 300 by 200 gives 1.5.
-                    pet.GetComponent<AspectRatioFitter>().aspectRatio = (float)(sprite.rect.width / sprite.rect.height);
+                    pet.GetComponent<AspectRatioFitter>().aspectRatio = sprite.rect.width / sprite.rect.height;
 
                 }
             });
