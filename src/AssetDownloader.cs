@@ -16,8 +16,7 @@ public class AssetServerDownloader : BaseDownloader {
 
     protected override async Task checkAssetsTask(bool download) {
         if (assetGroup.assetBundleManifest == null) {
-            var manifest = await manager.LoadManifiest(assetGroup);
-            assetGroup.assetBundleManifest = manifest;
+            assetGroup.assetBundleManifest = await manager.LoadManifiest(assetGroup);
         }
 
         foreach (var assetInfo in assetGroup.assetInfos) {
@@ -134,7 +133,6 @@ public class AssetServerDownloader : BaseDownloader {
 
             var statecode = response.StatusCode;
             if (response.IsSuccessStatusCode) {
-                var heads = response.Headers;
                 await response.Content.CopyToAsync(fileStream);
                 fileStream.Close();
                 fileStream = null;
@@ -189,8 +187,7 @@ public class StremingAssetsLoader : BaseDownloader {
 
     protected override async Task checkAssetsTask(bool download) {
         if (assetGroup.assetBundleManifest == null) {
-            var manifest = await manager.LoadManifiest(assetGroup);
-            assetGroup.assetBundleManifest = manifest;
+            assetGroup.assetBundleManifest = await manager.LoadManifiest(assetGroup);
         }
 
         if (assetGroup.assetBundleManifest != null) {

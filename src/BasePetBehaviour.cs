@@ -38,7 +38,6 @@ public class BasePetBehaviour : MonoBehaviour, IPointerClickHandler
     void Awake()
     {
         animator = GetComponentInChildren<Animator>();
-        var avatar = animator.avatar;
 
         // Parameters are grouped by type once; the click handler picks from the triggers.
         triggerParam = animator.parameters.Where(s => s.type == AnimatorControllerParameterType.Trigger).ToArray();

@@ -121,8 +121,7 @@ public static class TransformHelper
         {
             // Squared distance keeps the same ordering as distance without a square root, for
             // example 3,4 offsets give 25 rather than 5.
-            var x = (p.transform.position - centure).sqrMagnitude;
-            return x;
+            return (p.transform.position - centure).sqrMagnitude;
         });
         return angularHits;
     }

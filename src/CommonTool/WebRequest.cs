@@ -247,12 +247,12 @@ namespace CommonTool
             }
             // A failed or cancelled read ends as cancelled: the streams are closed and finish
             // receives null, and the .tmp and .hash stay for a resume.
-            catch (WebException e)
+            catch (WebException)
             {
                 webStream?.Close();
                 tokenSource.Cancel();
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 webStream?.Close();
                 tokenSource.Cancel();

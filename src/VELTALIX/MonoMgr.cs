@@ -82,8 +82,7 @@ namespace VELTALIX
         /// </summary>
         private static IEnumerator DoCoroutine(IEnumerator iEnum, Action action, float delay = 0)
         {
-            var e = monoControl.StartCoroutine(iEnum);
-            yield return e;
+            yield return monoControl.StartCoroutine(iEnum);
             if (action == null)
                 yield break;
             yield return new WaitForSeconds(delay);

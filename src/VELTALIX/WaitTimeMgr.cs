@@ -46,8 +46,7 @@ namespace VELTALIX
         /// <param name="callback">返回事件</param>
         public static Coroutine WaitTime(float delay, UnityAction callback)
         {
-            var coroutine = waitBehaviour.StartCoroutine(Coroutine(delay, callback));
-            return coroutine;
+            return waitBehaviour.StartCoroutine(Coroutine(delay, callback));
         }
 
         /// <summary>
@@ -78,8 +77,7 @@ namespace VELTALIX
         /// <param name="action">返回事件</param>
         public static Coroutine WaitUntil(WaitUntil func, UnityAction action)
         {
-            var coroutine = waitBehaviour.StartCoroutine(Coroutine(func, action));
-            return coroutine;
+            return waitBehaviour.StartCoroutine(Coroutine(func, action));
         }
 
         /// <summary>

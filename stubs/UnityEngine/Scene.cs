@@ -130,8 +130,6 @@ namespace UnityEngine
         public Transform rootBone { get => m_RootBone; set => m_RootBone = value; }
     }
 
-    public class Avatar : Object { }
-
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
 
     [Serializable]
@@ -168,7 +166,6 @@ namespace UnityEngine
         string state;         // null while resting
         float stateStart, advanced;
 
-        public Avatar avatar => null;
         public AnimatorControllerParameter[] parameters { get => m_Parameters.ToArray(); set => m_Parameters = value ?? new AnimatorControllerParameter[0]; }
         public string lastTrigger { get; private set; }
         public Vector3 rootPosition => transform.position;
