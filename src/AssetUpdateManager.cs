@@ -86,23 +86,23 @@ public class AssetUpdateManager
     public async Task<AssetBundleManifest> LoadManifiest(AssetGroup assetGroup)
     {
         // The manifest bundle is named after the platform folder, e.g. baseUrl + "/Android".
-        using (UnityWebRequest webRequest1 = UnityWebRequestAssetBundle.GetAssetBundle(assetGroup.baseUrl + "/" + GetPlatformName()))
+        using (UnityWebRequest webRequest = UnityWebRequestAssetBundle.GetAssetBundle(assetGroup.baseUrl + "/" + GetPlatformName()))
         {
             Debug.Log($"Load Manifest {assetGroup.baseUrl + "/" + GetPlatformName()}");
-            UnityWebRequestAsyncOperation asyncOperation = webRequest1.SendWebRequest();
+            UnityWebRequestAsyncOperation asyncOperation = webRequest.SendWebRequest();
             // Polls every 10 ms instead of awaiting the operation, so the method can run as a
             // plain Task.
             while (!asyncOperation.isDone)
             {
                 await Task.Delay(10);
             }
-            if (string.IsNullOrEmpty(webRequest1.error))
+            if (string.IsNullOrEmpty(webRequest.error))
             {
-                AssetBundle bundle1 = DownloadHandlerAssetBundle.GetContent(webRequest1);
-                assetGroup.assetBundleManifest = bundle1.LoadAsset<AssetBundleManifest>("AssetBundleManifest".ToLower());
+                AssetBundle bundle = DownloadHandlerAssetBundle.GetContent(webRequest);
+                assetGroup.assetBundleManifest = bundle.LoadAsset<AssetBundleManifest>("AssetBundleManifest".ToLower());
                 // Unloading with false keeps the loaded manifest object usable after its bundle is
                 // released.
-                bundle1.Unload(false);
+                bundle.Unload(false);
                 if (assetGroup.assetBundleManifest != null)
                 {
                     foreach (string assetbundle in assetGroup.assetBundleManifest.GetAllAssetBundles())
@@ -122,9 +122,9 @@ public class AssetUpdateManager
             {
                 // A missing local file (404 on a file URL) is an expected case, so only other
                 // failures are logged.
-                if (!webRequest1.url.StartsWith("file") || webRequest1.responseCode != 404 /*文件找不到*/)
+                if (!webRequest.url.StartsWith("file") || webRequest.responseCode != 404 /*文件找不到*/)
                 {
-                    Debug.LogError(webRequest1.url + "\n" + webRequest1.error);
+                    Debug.LogError(webRequest.url + "\n" + webRequest.error);
                 }
                 return null;
             }
@@ -188,11 +188,11 @@ public class AssetUpdateManager
     {
         var now = DateTime.Now;
         int year = int.Parse(now.ToString("yy"));
-        int month = int.Parse(now.ToString("MMdd"));
-        int hour = int.Parse(now.ToString("HHmm"));
+        int monthDay = int.Parse(now.ToString("MMdd"));
+        int hourMinute = int.Parse(now.ToString("HHmm"));
         // Worked example at 2024-03-15 09:30: year 24-17=7, MMdd 315, HHmm 930, giving version
         // 7.315.930.
-        return new Version(year - 17, month, hour);
+        return new Version(year - 17, monthDay, hourMinute);
     }
 
 }

@@ -186,29 +186,29 @@ public class BundleLoad : IDisposable
             else
             {
                 Debug.Log($"url={url}");
-                using (UnityWebRequest webRequest1 = _manifest == null ?
+                using (UnityWebRequest webRequest = _manifest == null ?
                     UnityWebRequestAssetBundle.GetAssetBundle(url) :
                     UnityWebRequestAssetBundle.GetAssetBundle(url, new CachedAssetBundle(fileName, _manifest.GetAssetBundleHash(fileName)), 0))
                 {
-                    webRequest1.disposeDownloadHandlerOnDispose = true;
-                    var op = webRequest1.SendWebRequest();
+                    webRequest.disposeDownloadHandlerOnDispose = true;
+                    var op = webRequest.SendWebRequest();
                     while (!op.isDone)
                     {
                         await Task.Delay(10);
                         // Returning here clears loading, so a later Load on this instance does
                         // not wait in the loop above for ever.
-                        if (token.IsCancellationRequested) { webRequest1.Dispose(); loading = false; return; }
+                        if (token.IsCancellationRequested) { webRequest.Dispose(); loading = false; return; }
                     }
 
-                    if (webRequest1.isNetworkError || webRequest1.isHttpError)
+                    if (webRequest.isNetworkError || webRequest.isHttpError)
                     {
-                        Error = webRequest1.error;
+                        Error = webRequest.error;
                     }
                     else
                     {
-                        bundle = DownloadHandlerAssetBundle.GetContent(webRequest1);
+                        bundle = DownloadHandlerAssetBundle.GetContent(webRequest);
                     }
-                    webRequest1.Dispose();
+                    webRequest.Dispose();
                     op = null;
                 }
             }

@@ -18,9 +18,9 @@ public class PetMapConf : ScriptableObject
         // one.
         foreach (var item in list)
         {
-            foreach (var item2 in item.MapCode)
+            foreach (var code in item.MapCode)
             {
-                if (string.Equals(mapCode, item2, System.StringComparison.CurrentCultureIgnoreCase))
+                if (string.Equals(mapCode, code, System.StringComparison.CurrentCultureIgnoreCase))
                 {
                     return item;
                 }

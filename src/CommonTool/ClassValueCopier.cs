@@ -31,19 +31,19 @@ namespace CommonTool
 
             int count = 0;
 
-            var dstType1 = destination.GetType();
+            var dstType = destination.GetType();
             // Only members of the given type are read; members with no same-named, same-typed
             // counterpart on destination are skipped.
-            foreach (var f1 in type.GetFields())
+            foreach (var f in type.GetFields())
             {
-                if (excludeName.Contains(f1.Name))
+                if (excludeName.Contains(f.Name))
                     continue;
                 try
                 {
-                    var td = dstType1.GetField(f1.Name);
-                    if (td != null && td.FieldType == f1.FieldType)
+                    var td = dstType.GetField(f.Name);
+                    if (td != null && td.FieldType == f.FieldType)
                     {
-                        td.SetValue(destination, f1.GetValue(source));
+                        td.SetValue(destination, f.GetValue(source));
                         count++;
                     }
                 }
@@ -55,7 +55,7 @@ namespace CommonTool
                     continue;
                 try
                 {
-                    var td = dstType1.GetProperty(f.Name);
+                    var td = dstType.GetProperty(f.Name);
                     // A property needs a getter on source and a setter on destination to be
                     // copied.
                     if (td != null && td.PropertyType == f.PropertyType && td.CanWrite && f.CanRead)
@@ -75,7 +75,7 @@ namespace CommonTool
     /// <summary>
     /// Extension forms of the copier, plus helpers that list property names.
     /// </summary>
-    public static class ClassValueCopier2
+    public static class ClassValueCopierExtension
     {
         public static List<string> GetPropertyNames(this object source)
         {

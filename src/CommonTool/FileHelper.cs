@@ -19,12 +19,12 @@ namespace CommonTool
             }
             // Deletes the first entries in GetFiles order beyond nine, before the new file is
             // opened; the order is whatever GetFiles returns.
-            FileInfo[] fs2 = fi.Directory.GetFiles();
-            if (fs2.Length > 9)
+            FileInfo[] files = fi.Directory.GetFiles();
+            if (files.Length > 9)
             {
-                for (int i = 0; i < fs2.Length - 9; i++)
+                for (int i = 0; i < files.Length - 9; i++)
                 {
-                    File.Delete(fs2[i].FullName);
+                    File.Delete(files[i].FullName);
                 }
             }
             // Create truncates, so an existing file of the same name starts empty.

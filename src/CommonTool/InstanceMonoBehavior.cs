@@ -20,8 +20,8 @@ namespace CommonTool
                 }
                 if (_instance == null)
                 {
-                    var g_vc = new GameObject(typeof(T).Name);
-                    _instance = g_vc.AddComponent<T>();
+                    var go = new GameObject(typeof(T).Name);
+                    _instance = go.AddComponent<T>();
                 }
             }
             return _instance;
@@ -46,10 +46,10 @@ namespace CommonTool
         {
             if (_instance == this)
             {
-                GameObject g_vc = _instance.gameObject;
+                GameObject go = _instance.gameObject;
                 Destroy(_instance);
-                if (g_vc != null)
-                    Destroy(g_vc);
+                if (go != null)
+                    Destroy(go);
                 _instance = default(T);
             }
         }

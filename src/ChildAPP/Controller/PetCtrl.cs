@@ -318,21 +318,21 @@ namespace ChildAPP.Controller
                     shadow = PetRoot.transform.Find("ShadowRoot").gameObject;
                 }
             }
-            var modelNmae = CurrentModelName;
-            if (!string.IsNullOrEmpty(modelNmae) && !_petbehaviorSave.ContainsKey(modelNmae))
+            var modelName = CurrentModelName;
+            if (!string.IsNullOrEmpty(modelName) && !_petbehaviorSave.ContainsKey(modelName))
             {
                 // Reserve the key before loading so a second LoadPet for the same model skips
                 // loading.
-                _petbehaviorSave.Add(modelNmae, null);
-                string petPath = "Pet/" + modelNmae;
+                _petbehaviorSave.Add(modelName, null);
+                string petPath = "Pet/" + modelName;
                 yield return Resources.LoadAsync<GameObject>(petPath, (GameObject o) =>
                     {
                         InitPet(Instantiate(o), loadingPet);
                     });
                 // The entry is still null if the resource was missing or had no BasePetBehaviour.
-                if (_petbehaviorSave.TryGet(modelNmae) == null)
+                if (_petbehaviorSave.TryGet(modelName) == null)
                 {
-                    Debug.LogError(modelNmae + "加载失败");
+                    Debug.LogError(modelName + "加载失败");
                 }
             }
             try

@@ -84,15 +84,15 @@ namespace ChildAPP.View
                 changeNameInput.text = "";
             }
         }
-        void OnEndEdit(string arg0)
+        void OnEndEdit(string text)
         {
             // Empty text or an unchanged name sends nothing, so leaving the field without edits
             // costs no platform call.
-            if (!string.IsNullOrEmpty(arg0) && arg0 != nickName)
+            if (!string.IsNullOrEmpty(text) && text != nickName)
             {
                 // Expects petInfo to be set; the field is only visible when a nickname exists.
-                petInfo.nickName = arg0;
-                AppManager.PlatformInterface.SendChangeNickName(arg0);
+                petInfo.nickName = text;
+                AppManager.PlatformInterface.SendChangeNickName(text);
             }
         }
         char OnValidateInput(string text, int charindex, char addedchar)
