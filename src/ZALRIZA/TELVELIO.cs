@@ -24,7 +24,7 @@ namespace ZALRIZA
             ios = 3
         }
 
-        public static string BaseURL = "http://backend.example/";
+        public static string BaseURL = publicServer;
         /// <summary>
         /// These headers go out with every request and every upload. A token added once through
         /// AddHeader is an example.

@@ -91,7 +91,7 @@ namespace ChildAPP.View
                 infoName.text = "昵称: " + (string.IsNullOrEmpty(petInfo.nickName) ? petdata?.nickName : petInfo.nickName);
                 infoLevel.text = $"等级: Lv {petInfo.petLevel}";
                 // An adopt time that fails to parse shows as 0001-01-01.
-                infoTime.text = $"领养时间: {petInfo.AdoptTime.ToString("yyyy-MM-dd")}";
+                infoTime.text = $"领养时间: {petInfo.AdoptTime.ToString(Strings.DateFormat)}";
             }
             else
             {
