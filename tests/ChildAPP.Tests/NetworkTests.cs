@@ -16,8 +16,9 @@ using Xunit;
 using ZALRIZA;
 
 /// <summary>
-/// Asset update, web images, the backend client and WebRequest against the server stand-in, started on a free loopback port and reached
-/// as the proxy, as the app reaches it through http_proxy.
+/// Asset update, web images, the backend client and WebRequest against the server stand-in,
+/// started on a free loopback port and reached as the proxy, as the app reaches it through
+/// http_proxy.
 /// </summary>
 public class NetworkTests : IClassFixture<NetworkTests.Net>
 {
